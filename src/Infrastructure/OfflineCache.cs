@@ -1,0 +1,46 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using RennoDex.Windows.Domain;
+
+namespace RennoDex.Windows.Infrastructure;
+
+/// <summary>
+/// Cached state for offline mode, scoped to one agent and location; GeneratedAt and ExpiresAt share
+/// the same long timestamp unit, and ServiceChargePercent defaults to zero when omitted.
+/// </summary>
+public sealed record OfflineSnapshot(
+    string AgentId,
+    string LocationId,
+    long GeneratedAt,
+    long ExpiresAt,
+    IReadOnlyList<Location> Locations,
+    IReadOnlyList<Hall> Halls,
+    IReadOnlyList<DiningTable> Tables,
+    IReadOnlyList<OfflineOrder> Orders,
+    IReadOnlyList<OfflineProduct> Menu,
+    IReadOnlyList<OfflineRoute> Routes,
+    IReadOnlyList<ModifierGroup> ModifierGroups,
+    decimal ServiceChargePercent = 0m);
+/// <summary>
+/// Version travels with the order for change tracking; TotalTiyn defaults to zero, and delivery
+/// fields stay empty unless OrderType says otherwise.
+/// </summary>
+public sealed record OfflineOrder(
+    string Id,
+    string Number,
+    string TableId,
+    string HallId,
+    string Status,
+    int Guests,
+    long Version,
+    IReadOnlyList<PrintAgentLine> Lines,
+    string Comment = "",
+    string WaiterName = "Локальный сервер",
+    long TotalTiyn = 0,
+    string OrderType = "dine_in",
+    string DeliveryAddress = "",
+    string DeliveryContact = "");
+/// <summary>
+/// QuantityMilli is thousandths, so 1500 means 1.5; Modifiers may be null.
+/// </summary>
+public sealed record OfflineItem(string ProductId, long QuantityMilli, IReadOnlyList<string>? Modifiers = null, string Comment = "");

@@ -247,3 +247,16 @@ public sealed class ApiClient : IDisposable
     /// </summary>
     public void Dispose() => _http.Dispose();
 }
+
+/// <summary>
+/// StatusCode is the HTTP status of the refused request; the message is the server's text.
+/// </summary>
+public sealed class ApiException : Exception
+{
+    public ApiException(int statusCode, string message) : base(message)
+    {
+        StatusCode = statusCode;
+    }
+
+    public int StatusCode { get; }
+}

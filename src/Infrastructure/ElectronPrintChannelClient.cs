@@ -6,29 +6,6 @@ using System.Text.Json;
 namespace RennoDex.Windows.Infrastructure;
 
 /// <summary>
-/// Barcode is the only optional field here and defaults to null.
-/// </summary>
-public sealed record PrintAgentReceiptLine(
-    string Id,
-    string Name,
-    decimal Quantity,
-    string Unit,
-    long LineTotalTiyn,
-    long LineDiscountTiyn,
-    string? Barcode = null);
-
-public sealed record PrintAgentFiscal(
-    string Mode,
-    string Status,
-    string ReceiptId,
-    string ReceiptNumber,
-    string Type,
-    long TotalTiyn,
-    string Date,
-    string QrCodeUrl,
-    string? Error);
-
-/// <summary>
 /// Amounts named Tiyn are whole-number longs, but PaymentBreakdown holds decimals, so don't mix
 /// them without converting. The trailing parameters have defaults, so callers that omit them get
 /// zero, false or an empty order type.

@@ -96,6 +96,32 @@ public sealed partial class KostKassaV1Client : IDisposable
         return await ReconcileReceiptAsync(request, externalId, totalTiyn, fiscalLines, confirmation, uncertainError, cancellationToken);
     }
 
+    /// <summary>
+    /// Looks the receipt up by externalId. A fiscalized receipt is returned; an outcome still
+    /// unknown after a transport failure throws with outcomeUncertain, and a non-fiscal answer is
+    /// accepted only where the settings allow non-fiscal sales.
+    /// </summary>
+    private async Task<KostFiscalConfirmation> ReconcileReceiptAsync(object request, string externalId, long totalTiyn, IReadOnlyList<OrderLine> lines, KostFiscalConfirmation? confirmation, Exception? uncertainError, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var status = await ReceiptStatusDetailsAsync(externalId, cancellationToken);
+            var reconciled = NormalizeStatusConfirmation(status.Body, externalId, totalTiyn, lines, confirmation);
+            if (reconciled is not null) return reconciled;
+        }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
+        {
+            uncertainError ??= exception;
+        }
+        catch (KostKassaException) when (uncertainError is not null)
+        {
+        }
+        if (uncertainError is not null)
+            throw new KostKassaException("Результат фискализации Кост Касса неизвестен. Продажа не проведена; выполните сверку по externalId " + externalId + ".", true);
+        if (confirmation is not null && _settings.AllowNonFiscal) return confirmation;
+        throw new KostKassaException("Кост Касса не присвоила чеку фискальный признак");
+    }
+
     public static OrderLine[] AggregateReceiptLines(IEnumerable<OrderLine> source)
     {
         var result = new List<OrderLine>();

@@ -44,3 +44,11 @@ public sealed record OfflineOrder(
 /// QuantityMilli is thousandths, so 1500 means 1.5; Modifiers may be null.
 /// </summary>
 public sealed record OfflineItem(string ProductId, long QuantityMilli, IReadOnlyList<string>? Modifiers = null, string Comment = "");
+/// <summary>
+/// A menu item in the offline snapshot; Workshop picks the kitchen route its tickets print on.
+/// </summary>
+public sealed record OfflineProduct(string Id, string Name, string Unit, long PriceTiyn, string Workshop, bool StopListed = false);
+/// <summary>
+/// Where tickets of one workshop print; the route with an empty Workshop catches the rest.
+/// </summary>
+public sealed record OfflineRoute(string Id, string Workshop, PrintAgentPrinter Printer);

@@ -53,3 +53,8 @@ public static class PrintAgentServiceConfiguration
         if (File.Exists(FilePath)) File.Delete(FilePath);
     }
 }
+
+/// <summary>
+/// The service's settings file: the API address and the agent token under LocalMachine DPAPI.
+/// </summary>
+public sealed record PrintAgentServiceSettings(string ApiBaseUrl, string ProtectedToken);

@@ -64,3 +64,10 @@ public sealed class PrintAgentClient : IPrintAgentClient, IDisposable
 
     public void Dispose() => _http.Dispose();
 }
+
+public interface IPrintAgentClient
+{
+    Task<IReadOnlyList<PrintAgentJob>> PollAsync(IReadOnlyList<string> queues, CancellationToken cancellationToken);
+
+    Task CompleteAsync(PrintAgentJob job, bool printed, string error, CancellationToken cancellationToken);
+}

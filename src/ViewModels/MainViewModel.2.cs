@@ -136,7 +136,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             return;
         // Read before the server call so the flag can go back to it.
         var previous = _editingOrder.IsVip;
-        await RunAsync(async () => await _api.SetEditingVipAsync(value, _lifetime.Token));
+        await RunAsync(() => McpAsync(new { action = "set_order_vip", orderId = _editingOrder.Id, expectedVersion = _editingOrder.Version, isVip = value }, value ? "Заказ отмечен как VIP" : "Отметка VIP снята"));
         // The VIP flag is kept only when the editing order reports the new value after the call;
         // otherwise it reverts.
         if (_editingOrder?.IsVip == value)

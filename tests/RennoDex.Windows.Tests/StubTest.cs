@@ -1,0 +1,27 @@
+using RennoDex.Stubs;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RennoDex.Windows.Tests;
+
+/// <summary>Per test: a fresh LocalApplicationData ($XDG_DATA_HOME) and a running RennoDex API stand-in.</summary>
+public abstract class StubTest : IAsyncLifetime
+{
+    readonly string? _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    protected string DataDir { get; } = Directory.CreateTempSubdirectory("rennodex-test-").FullName;
+    protected StubServer Server { get; private set; } = null!;
+    protected DemoVenue Venue => Server.Venue;
+
+    public virtual async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
+        Server = await StubServer.StartAsync();
+    }
+
+    public virtual async Task DisposeAsync()
+    {
+        await Server.DisposeAsync();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
+        Directory.Delete(DataDir, true);
+    }
+}

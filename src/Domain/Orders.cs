@@ -70,8 +70,3 @@ public sealed record GuestPreorderLine(
     [JsonIgnore]
     public string TotalText => $"{LineTotalTiyn / 100m:N2} ₸";
 }
-
-/// <summary>
-/// A modifier sent with an order line, with the stock identities the server writes off.
-/// </summary>
-public sealed record ServiceLine(Guid ModifierOptionId, string Station, string StockGroupIdentity, string ConsumableIdentity, string Unit, int Quantity);

@@ -1,4 +1,4 @@
-namespace RennoDex.Windows.Domain;
+namespace RennoDex.Windows.Infrastructure;
 
 /// <summary>
 /// Workstation settings kept in settings.json by LocalStore. A null KitchenPrinter means the

@@ -108,13 +108,17 @@ public sealed partial class KostKassaV1Client : IDisposable
             var status = await ReceiptStatusDetailsAsync(externalId, cancellationToken);
             var reconciled = NormalizeStatusConfirmation(status.Body, externalId, totalTiyn, lines, confirmation);
             if (reconciled is not null) return reconciled;
+            // Fiscalized without the receipt's number or sign: a refund could not reference it,
+            // so it is left for a manual check rather than reported as failed.
+            if (IsFiscalStatus(status.Status)) uncertainError ??= new KostKassaException("Фискальный чек без номера или признака");
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
             uncertainError ??= exception;
         }
-        catch (KostKassaException) when (uncertainError is not null)
+        catch (KostKassaException)
         {
+            // A refused look-up leaves the outcome as the first answer left it.
         }
         if (uncertainError is not null)
             throw new KostKassaException("Результат фискализации Кост Касса неизвестен. Продажа не проведена; выполните сверку по externalId " + externalId + ".", true);

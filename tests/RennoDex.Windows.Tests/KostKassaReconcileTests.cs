@@ -11,6 +11,7 @@ public class KostKassaReconcileTests
     const string NonFiscal = """{"result":{"receiptId":"42","fiscal":{"is_fiscal":false}}}""";
     const string StatusFiscal = """{"result":{"status":"fiscalized","receiptId":"42","fiscal":{"sign":"SIGN1"}}}""";
     const string StatusPending = """{"result":{"status":"pending"}}""";
+    const string StatusFiscalWithoutSign = """{"result":{"status":"fiscalized"}}""";
 
     sealed class FakeKostKassa(string? create, string status) : HttpMessageHandler
     {
@@ -28,6 +29,7 @@ public class KostKassaReconcileTests
     [InlineData(Fiscal, StatusPending, false, "fiscalized")]
     [InlineData(null, StatusFiscal, false, "fiscalized")]
     [InlineData(null, StatusPending, false, "uncertain")]
+    [InlineData(NonFiscal, StatusFiscalWithoutSign, true, "uncertain")]
     [InlineData(NonFiscal, StatusPending, true, "non_fiscal")]
     [InlineData(NonFiscal, StatusPending, false, "refused")]
     public async Task CreateReceiptReconcilesByExternalId(string? create, string status, bool allowNonFiscal, string expected)

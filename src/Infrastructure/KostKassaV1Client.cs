@@ -103,6 +103,7 @@ public sealed partial class KostKassaV1Client : IDisposable
     /// </summary>
     private async Task<KostFiscalConfirmation> ReconcileReceiptAsync(object request, string externalId, long totalTiyn, IReadOnlyList<OrderLine> lines, KostFiscalConfirmation? confirmation, Exception? uncertainError, CancellationToken cancellationToken)
     {
+        var fiscalWithoutIdentity = false;
         try
         {
             var status = await ReceiptStatusDetailsAsync(externalId, cancellationToken);
@@ -110,7 +111,7 @@ public sealed partial class KostKassaV1Client : IDisposable
             if (reconciled is not null) return reconciled;
             // Fiscalized without the receipt's number or sign: a refund could not reference it,
             // so it is left for a manual check rather than reported as failed.
-            if (IsFiscalStatus(status.Status)) uncertainError ??= new KostKassaException("Фискальный чек без номера или признака");
+            fiscalWithoutIdentity = IsFiscalStatus(status.Status);
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
@@ -120,7 +121,7 @@ public sealed partial class KostKassaV1Client : IDisposable
         {
             // A refused look-up leaves the outcome as the first answer left it.
         }
-        if (uncertainError is not null)
+        if (uncertainError is not null || fiscalWithoutIdentity)
             throw new KostKassaException("Результат фискализации Кост Касса неизвестен. Продажа не проведена; выполните сверку по externalId " + externalId + ".", true);
         if (confirmation is not null && _settings.AllowNonFiscal) return confirmation;
         throw new KostKassaException("Кост Касса не присвоила чеку фискальный признак");

@@ -8,6 +8,8 @@ public sealed partial class DemoVenue
 {
     public const string Email = "cashier@demo.kz", Password = "demo1234";
     public Lock Gate { get; } = new();
+    /// <summary>Where the HTTPS stand-ins answer (Kost Kassa, Kaspi Smart POS, updates); set by the server at start.</summary>
+    public string HttpsBaseUrl { get; set; } = "";
     public List<Account> Accounts { get; } = [new(Email, Password, new("u-cashier", Email, "Айгерим Кассир", "Кассир", "cashier", ["pos.sell", "pos.refund", "orders.manage", "cash.shift", "halls.manage"], false))];
     public Dictionary<string, StubSession> Sessions { get; } = [];
     public List<Location> Locations { get; } = [new("loc-1", "Демо-кафе", "DEMO")];

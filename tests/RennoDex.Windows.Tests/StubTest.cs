@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using RennoDex.Stubs;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,6 +12,14 @@ public abstract class StubTest : IAsyncLifetime
     protected string DataDir { get; } = Directory.CreateTempSubdirectory("rennodex-test-").FullName;
     protected StubServer Server { get; private set; } = null!;
     protected DemoVenue Venue => Server.Venue;
+
+    static StubTest()
+    {
+        // The HTTPS stand-ins' self-signed certificate, trusted as a user would trust it on Windows.
+        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        root.Open(OpenFlags.ReadWrite);
+        root.Add(X509CertificateLoader.LoadCertificate(StubServer.Certificate.RawData));
+    }
 
     public virtual async Task InitializeAsync()
     {

@@ -24,6 +24,14 @@ public sealed partial class MainViewModel
     public void ToggleDiscount() => throw new NotImplementedException("Issue 4: Cart and kitchen orders");
     public Task SetVipAsync(bool value) => throw new NotImplementedException("Issue 4: Cart and kitchen orders");
     public Task RemoveOrderLineAsync(OrderLine line) => throw new NotImplementedException("Issue 4: Cart and kitchen orders");
-    public void ClearCart() => throw new NotImplementedException("Issue 4: Cart and kitchen orders");
+    /// <summary>Starts a new sale: the cart empties and the POS page leaves append mode.</summary>
+    public void ClearCart()
+    {
+        Cart.Clear();
+        _currentOrder = _editingOrder = null;
+        IsVip = false;
+        Guests = 1;
+        OnPropertyChanged(string.Empty);
+    }
     public Task SaveOrderAsync(bool submit) => throw new NotImplementedException("Issue 4: Cart and kitchen orders");
 }

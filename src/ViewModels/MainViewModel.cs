@@ -177,6 +177,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         try
         {
             await QuietAsync(RefreshCoreAsync);
+            if (!IsOffline) await QuietAsync(PollGuestPreordersAsync);
         }
         finally
         {

@@ -154,6 +154,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         var bootstrap = await _api.BootstrapAsync(_settings.LocationId, _settings.RegisterId, _lifetime.Token);
         ApplyBootstrap(bootstrap);
+        await LoadPosUsersAsync();
         IsOffline = false;
         await _store.SaveBootstrapAsync(bootstrap, _lifetime.Token);
     }
@@ -172,6 +173,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     public async Task MaintenanceAsync()
     {
+        LockPosWhenIdle();
         if (_maintenanceRunning || !IsAuthenticated) return;
         _maintenanceRunning = true;
         try

@@ -51,8 +51,68 @@ public sealed partial class MainViewModel
         Navigate("pos");
         OnPropertyChanged(string.Empty);
     }
-    public Task MoveSelectedOrderAsync() => throw new NotImplementedException("Issue 5: Order documents");
-    public Task TransferSelectedOrderAsync() => throw new NotImplementedException("Issue 5: Order documents");
-    public Task MarkReadyAsync(ServiceOrder order) => throw new NotImplementedException("Issue 5: Order documents");
-    public Task CancelOrderAsync(ServiceOrder order) => throw new NotImplementedException("Issue 5: Order documents");
+
+    /// <summary>The table chosen on the document to move the order to.</summary>
+    public string? MoveTargetTableId { get; set; }
+    /// <summary>The staff member (from PosUsers) chosen on the document to hand the order to.</summary>
+    public string? TransferTargetUserId { get; set; }
+    /// <summary>The reason typed on the Orders page; the server refuses a cancel without one.</summary>
+    public string CancelReason { get; set; } = "";
+
+    public async Task MoveSelectedOrderAsync()
+    {
+        if (SelectedOrder is not { } order) return;
+        if (Tables.FirstOrDefault(table => table.Id == MoveTargetTableId) is not { } target)
+        {
+            Show("Выберите стол для переноса", true);
+            return;
+        }
+        await RunAsync(() => McpAsync(new { action = "move_order", orderId = order.Id, expectedVersion = order.Version, tableId = target.Id }, $"Заказ {order.Number} перенесён: {target.Name}"));
+        ReopenSelectedOrder();
+    }
+
+    public async Task TransferSelectedOrderAsync()
+    {
+        if (SelectedOrder is not { } order) return;
+        if (PosUsers.FirstOrDefault(user => user.Id == TransferTargetUserId) is not { } target)
+        {
+            Show("Выберите сотрудника", true);
+            return;
+        }
+        await RunAsync(() => McpAsync(new { action = "transfer_order", orderId = order.Id, expectedVersion = order.Version, posUserId = target.Id }, $"Заказ {order.Number} передан: {target.Name}"));
+        ReopenSelectedOrder();
+    }
+
+    public async Task MarkReadyAsync(ServiceOrder order)
+    {
+        if (!order.CanMarkReady)
+        {
+            Show($"Заказ {order.Number} нельзя отметить готовым: {order.StatusTitle}", true);
+            return;
+        }
+        await RunAsync(() => McpAsync(new { action = "mark_order_ready", orderId = order.Id, expectedVersion = order.Version }, $"Заказ {order.Number} готов"));
+        ReopenSelectedOrder();
+    }
+
+    public async Task CancelOrderAsync(ServiceOrder order)
+    {
+        if (!order.CanCancel)
+        {
+            Show($"Заказ {order.Number} нельзя отменить: {order.StatusTitle}", true);
+            return;
+        }
+        if (await RunAsync(() => McpAsync(new { action = "cancel_order", orderId = order.Id, expectedVersion = order.Version, reason = CancelReason.Trim() }, $"Заказ {order.Number} отменён")))
+        {
+            CancelReason = "";
+            OnPropertyChanged(nameof(CancelReason));
+        }
+        ReopenSelectedOrder();
+    }
+
+    /// <summary>After an action the open document shows the server's new copy of its order (and its new version).</summary>
+    private void ReopenSelectedOrder()
+    {
+        if (SelectedOrder is { } shown && Orders.FirstOrDefault(order => order.Id == shown.Id) is { } fresh)
+            OpenOrderDocument(fresh);
+    }
 }

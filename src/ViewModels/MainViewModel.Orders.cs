@@ -68,7 +68,6 @@ public sealed partial class MainViewModel
             return;
         }
         await RunAsync(() => McpAsync(new { action = "move_order", orderId = order.Id, expectedVersion = order.Version, tableId = target.Id }, $"Заказ {order.Number} перенесён: {target.Name}"));
-        ReopenSelectedOrder();
     }
 
     public async Task TransferSelectedOrderAsync()
@@ -80,7 +79,6 @@ public sealed partial class MainViewModel
             return;
         }
         await RunAsync(() => McpAsync(new { action = "transfer_order", orderId = order.Id, expectedVersion = order.Version, posUserId = target.Id }, $"Заказ {order.Number} передан: {target.Name}"));
-        ReopenSelectedOrder();
     }
 
     public async Task MarkReadyAsync(ServiceOrder order)
@@ -91,7 +89,6 @@ public sealed partial class MainViewModel
             return;
         }
         await RunAsync(() => McpAsync(new { action = "mark_order_ready", orderId = order.Id, expectedVersion = order.Version }, $"Заказ {order.Number} готов"));
-        ReopenSelectedOrder();
     }
 
     public async Task CancelOrderAsync(ServiceOrder order)
@@ -106,13 +103,5 @@ public sealed partial class MainViewModel
             CancelReason = "";
             OnPropertyChanged(nameof(CancelReason));
         }
-        ReopenSelectedOrder();
-    }
-
-    /// <summary>After an action the open document shows the server's new copy of its order (and its new version).</summary>
-    private void ReopenSelectedOrder()
-    {
-        if (SelectedOrder is { } shown && Orders.FirstOrDefault(order => order.Id == shown.Id) is { } fresh)
-            OpenOrderDocument(fresh);
     }
 }

@@ -121,6 +121,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         await RunAsync(() => _api.LogoutAsync(_lifetime.Token));
         IsAuthenticated = false;
         _bootstrap = null;
+        LockPos();
         OnPropertyChanged(string.Empty);
     }
 
@@ -164,6 +165,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _bootstrap = bootstrap;
         if (_currentOrder is not null) _currentOrder = Orders.FirstOrDefault(order => order.Id == _currentOrder.Id) ?? _currentOrder;
         if (_editingOrder is not null) _editingOrder = Orders.FirstOrDefault(order => order.Id == _editingOrder.Id) ?? _editingOrder;
+        if (SelectedOrder is not null) SelectedOrder = Orders.FirstOrDefault(order => order.Id == SelectedOrder.Id) ?? SelectedOrder;
         // An empty name tells the window that every binding may have changed.
         OnPropertyChanged(string.Empty);
     }

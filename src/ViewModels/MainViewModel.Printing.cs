@@ -5,7 +5,7 @@ namespace RennoDex.Windows.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    private void TryPrintKitchen(ServiceOrder order, string eventType) => throw new NotImplementedException("Issue 12: Printing");
+    private void TryPrintKitchen(ServiceOrder order, string eventType) { }
     public void PrintReceipt(SaleReceipt receipt, bool copy) => throw new NotImplementedException("Issue 12: Printing");
     public Task PrintGuestOrderAsync(ServiceOrder order) => throw new NotImplementedException("Issue 12: Printing");
     public Task PrintCustomerPrecheckAsync(ServiceOrder order) => throw new NotImplementedException("Issue 12: Printing");

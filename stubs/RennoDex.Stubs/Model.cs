@@ -13,7 +13,10 @@ public sealed record ModifierGroup(string Id, string Name, bool Required, int Mi
 public sealed record Hall(string Id, string LocationId, string Name, int SortOrder = 0);
 public sealed record DiningTable(string Id, string LocationId, string HallId, string Name, int Seats, string Status = "free", string OrderType = "dine_in");
 public sealed record PosUser(string Id, string Name, string Initials, string Role, [property: JsonIgnore] string Pin);
-public sealed record OrderLine(string Id, string ProductId, string ProductName, string Unit, int QuantityMilli, long UnitPriceTiyn, string Comment = "", int OriginalQuantityMilli = 0, int SentQuantityMilli = 0, int CancelledQuantityMilli = 0, int PendingQuantityMilli = 0, bool StopListed = false, bool StopListConfirmed = false, int Course = 1, IReadOnlyList<string>? Modifiers = null, string Status = "active");
+public sealed record OrderLine(string Id, string ProductId, string ProductName, string Unit, int QuantityMilli, long UnitPriceTiyn, string Comment = "", int OriginalQuantityMilli = 0, int SentQuantityMilli = 0, int CancelledQuantityMilli = 0, int PendingQuantityMilli = 0, bool StopListed = false, bool StopListConfirmed = false, int Course = 1, IReadOnlyList<string>? Modifiers = null, string Status = "active")
+{
+    public IReadOnlyList<string> Modifiers { get; init; } = Modifiers ?? [];
+}
 public sealed record ServiceOrder(string Id, string OperationId, string Number, string LocationId, string RegisterId, string ShiftId, string HallId, string TableId, string WaiterName, int Guests, string Status, string Comment, long TotalTiyn, int Version, IReadOnlyList<OrderLine> Lines, string OrderType = "", bool IsVip = false);
 public sealed record GuestPreorderLine(string ProductId, string ProductName, string Unit, int QuantityMilli, long UnitPriceTiyn, long LineTotalTiyn, IReadOnlyList<string> Modifiers, string Comment = "", int Course = 1);
 public sealed record GuestPreorder(string Id, string Number, string LocationId, string HallName, string TableName, string GuestName, string GuestPhone, int Guests, string Comment, string Status, long TotalTiyn, long SubmittedAt, long ExpiresAt, IReadOnlyList<GuestPreorderLine> Lines, string? ServiceOrderId = null, string RejectionReason = "");

@@ -1,3 +1,5 @@
+using RennoDex.Windows.Domain;
+
 namespace RennoDex.Windows.Infrastructure;
 
 /// <summary>
@@ -14,4 +16,5 @@ public sealed record AppSettings
     public string? KitchenPrinter { get; init; }
     public bool AutoPrintKitchenTicket { get; init; } = true;
     public bool PrintAgentEnabled { get; init; }
+    public KaspiPosSettings KaspiPos { get; init; } = new();
 }

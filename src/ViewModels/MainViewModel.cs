@@ -110,6 +110,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 return;
             }
             await RefreshCoreAsync();
+            await QuietAsync(LoadKostKassaSettingsAsync);
             IsAuthenticated = true;
             Navigate("pos");
             Show("Вход выполнен");

@@ -87,6 +87,7 @@ public partial class MainWindow : Window
         NavigationSidebar.Visibility = Visibility.Collapsed;
         WorkstationProfileCard.Visibility = Visibility.Collapsed;
         KostKassaSettingsCard.Visibility = Visibility.Collapsed;
+        KaspiPosSettingsCard.Visibility = Visibility.Collapsed;
     }
 
     /// <summary>

@@ -17,4 +17,5 @@ public sealed record AppSettings
     public bool AutoPrintKitchenTicket { get; init; } = true;
     public bool PrintAgentEnabled { get; init; }
     public KaspiPosSettings KaspiPos { get; init; } = new();
+    public string UpdateManifestUrl { get; init; } = "https://rennodex.example/updates/windows/manifest.json";
 }

@@ -255,7 +255,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             action = submit ? (appendMode ? "append_order" : "commit_order") : "save_order_draft",
             clientOrderId = orderId,
-            lifecycleOperationId = appendMode ? orderId : null,
+            lifecycleOperationId = appendMode ? Guid.NewGuid().ToString() : null,
             expectedVersion = appendMode ? _currentOrder?.Version : null,
             tableId = IsPickupMode ? null : Table,
             orderType = IsPickupMode ? OrderTypePickup : OrderTypeDineIn,
@@ -269,7 +269,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         };
         // With no new lines the second step only moves the existing order on ("transition_order");
         // otherwise the added lines are confirmed.
-        var submitPayload = new { action = additions.Length == 0 ? "transition_order" : "confirm_order", orderId, operationId = orderId };
+        var submitPayload = new { action = additions.Length == 0 ? "transition_order" : "confirm_order", orderId, operationId = Guid.NewGuid().ToString() };
         var saved = await _api.MobileActionAsync(payload, _lifetime.Token);
         var savedId = saved.TryGetProperty("id", out var savedIdValue) ? savedIdValue.GetString() ?? orderId : orderId;
         if (submit)

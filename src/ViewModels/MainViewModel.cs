@@ -182,6 +182,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             await QuietAsync(RefreshCoreAsync);
             if (!IsOffline) await QuietAsync(PollGuestPreordersAsync);
+            if (!IsOffline) await QuietAsync(SyncQueueCoreAsync);
         }
         finally
         {
@@ -270,13 +271,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // With no new lines the second step only moves the existing order on ("transition_order");
         // otherwise the added lines are confirmed.
         var submitPayload = new { action = additions.Length == 0 ? "transition_order" : "confirm_order", orderId, operationId = Guid.NewGuid().ToString() };
-        var saved = await _api.MobileActionAsync(payload, _lifetime.Token);
+        // Offline, the save and the kitchen step are both queued, so the order reaches the kitchen on the next sync.
+        if (await SendOrQueueAsync(payload, submit ? [submitPayload] : []) is not { } saved) { ClearCart(); return; }
         var savedId = saved.TryGetProperty("id", out var savedIdValue) ? savedIdValue.GetString() ?? orderId : orderId;
         if (submit)
         {
             // The commit call targets the id the server returned from the save, falling back to
             // the client order id when the response has no string "id".
-            await _api.MobileActionAsync(submitPayload with { orderId = savedId }, _lifetime.Token);
+            if (await SendOrQueueAsync(submitPayload with { orderId = savedId }) is null) { ClearCart(); return; }
         }
         ClearCart();
         if (submit)
@@ -296,7 +298,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
     private async Task McpAsync(object payload, string success)
     {
-        await _api.MobileActionAsync(payload, _lifetime.Token);
+        if (await SendOrQueueAsync(payload) is null) return;
         await RefreshCoreAsync();
         Show(success, false);
     }

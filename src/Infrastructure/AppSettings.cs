@@ -12,6 +12,10 @@ public sealed record AppSettings
     public string RegisterId { get; init; } = "";
     public string? ReceiptPrinter { get; init; }
     public string? KitchenPrinter { get; init; }
+    public int ReceiptPaperWidthMm { get; init; } = 80;
+    public int ReceiptCopies { get; init; } = 1;
+    public int KitchenPaperWidthMm { get; init; } = 80;
+    public int KitchenCopies { get; init; } = 1;
     public bool AutoPrintKitchenTicket { get; init; } = true;
     public bool PrintAgentEnabled { get; init; }
 }

@@ -279,6 +279,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // Refresh before printing so the ticket is taken from the server's copy of the order in
         // Orders.
         await RefreshCoreAsync();
+        Show(submit ? appendMode ? "Дозаказ отправлен на кухню" : "Заказ отправлен на кухню" : "Заказ сохранён");
         // Local printing is skipped when the print agent is enabled.
         if (submit && _settings.AutoPrintKitchenTicket && !_settings.PrintAgentEnabled)
         {
@@ -286,7 +287,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             if (submittedOrder is not null)
                 TryPrintKitchen(appendMode ? submittedOrder with { Lines = kitchenAdditions } : submittedOrder, appendMode ? "added" : "submitted");
         }
-        Show(submit ? appendMode ? "Дозаказ отправлен на кухню" : "Заказ отправлен на кухню" : "Заказ сохранён");
     }
 
     private async Task McpAsync(object payload, string success)

@@ -80,6 +80,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _settings = await _store.LoadSettingsAsync(_lifetime.Token);
         if (string.IsNullOrWhiteSpace(ServerAddress)) ServerAddress = _settings.ServerUrl;
         if (string.IsNullOrWhiteSpace(Email)) Email = _settings.Email;
+        await StartSavedPrintAgentAsync();
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public sealed partial class MainViewModel
     {
         await RunAsync(async () =>
         {
-            Diagnostics = await new WorkstationDoctor().CheckAsync(_api, _store, new ReceiptPrinter(), _settings, _lifetime.Token);
+            Diagnostics = await new WorkstationDoctor().CheckAsync(_api, _store, _printer, _settings, _lifetime.Token);
             Show(Diagnostics.Summary, !Diagnostics.IsHealthy);
         });
     }

@@ -80,6 +80,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _settings = await _store.LoadSettingsAsync(_lifetime.Token);
         if (string.IsNullOrWhiteSpace(ServerAddress)) ServerAddress = _settings.ServerUrl;
         if (string.IsNullOrWhiteSpace(Email)) Email = _settings.Email;
+        await StartSavedPrintAgentAsync();
     }
 
     /// <summary>
@@ -288,6 +289,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // Refresh before printing so the ticket is taken from the server's copy of the order in
         // Orders.
         await RefreshCoreAsync();
+        Show(submit ? appendMode ? "Дозаказ отправлен на кухню" : "Заказ отправлен на кухню" : "Заказ сохранён");
         // Local printing is skipped when the print agent is enabled.
         if (submit && _settings.AutoPrintKitchenTicket && !_settings.PrintAgentEnabled)
         {
@@ -295,7 +297,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             if (submittedOrder is not null)
                 TryPrintKitchen(appendMode ? submittedOrder with { Lines = kitchenAdditions } : submittedOrder, appendMode ? "added" : "submitted");
         }
-        Show(submit ? appendMode ? "Дозаказ отправлен на кухню" : "Заказ отправлен на кухню" : "Заказ сохранён");
     }
 
     private async Task McpAsync(object payload, string success)

@@ -99,7 +99,9 @@ public static class OrdersArea
     {
         if (venue.FindOrder(body, "orderId", out var order) is { } error) return error;
         if (!DemoVenue.IsEditable(order)) return Stub.Error("order_not_editable", 409);
-        if (order.Status != "draft" && !order.Lines.Any(l => l.Status == "active" && l.SentQuantityMilli < l.QuantityMilli)) return Results.Json(order);
+        var unsent = order.Lines.Where(l => l.Status == "active" && l.SentQuantityMilli < l.QuantityMilli).Select(l => l with { QuantityMilli = l.QuantityMilli - l.SentQuantityMilli }).ToArray();
+        if (order.Status != "draft" && unsent.Length == 0) return Results.Json(order);
+        venue.QueueKitchenJob(order with { Lines = unsent }, order.Lines.Any(l => l.SentQuantityMilli > 0) ? "added" : "submitted");
         return Results.Json(venue.StoreOrder(order with { Status = "submitted", Lines = [.. order.Lines.Select(l => l.Status == "active" ? l with { SentQuantityMilli = l.QuantityMilli } : l)] }));
     }
 
@@ -120,7 +122,8 @@ public static class OrdersArea
         if (venue.FindOrder(body, "orderId", out var order) is { } error) return error;
         if (!DemoVenue.IsEditable(order)) return Stub.Error("order_not_editable", 409);
         var lineId = KostKassaArea.Text(body, "lineId");
-        if (!order.Lines.Any(l => l.Id == lineId && l.Status == "active")) return Stub.Error("order_line_not_found", 404);
+        if (order.Lines.FirstOrDefault(l => l.Id == lineId && l.Status == "active") is not { } line) return Stub.Error("order_line_not_found", 404);
+        if (line.SentQuantityMilli > 0) venue.QueueKitchenJob(order with { Lines = [line with { QuantityMilli = line.SentQuantityMilli }] }, "cancelled");
         return Results.Json(venue.StoreOrder(order with { Lines = [.. order.Lines.Select(l => l.Id == lineId ? l with { Status = "cancelled", CancelledQuantityMilli = l.QuantityMilli } : l)] }));
     }
 }

@@ -10,6 +10,9 @@ public class CartTests : StubTest
     {
         var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
         await viewModel.LoginAsync(DemoVenue.Password);
+        // No printer here: the kitchen ticket is left to PrintingTests.
+        viewModel.AutoPrintKitchenTicket = false;
+        await viewModel.SavePrinterSettingsAsync();
         var latte = viewModel.Menu.Single(product => product.Id == "p-latte");
         var syrup = Assert.Single(viewModel.ApplicableModifierGroups(latte));
         viewModel.AddProduct(latte, [syrup.Options[0]]);

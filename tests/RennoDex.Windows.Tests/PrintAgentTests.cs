@@ -25,14 +25,11 @@ public class PrintAgentTests : StubTest
         // Registers the agent; keeping its token needs DPAPI, which exists on Windows only.
         await viewModel.SavePrintAgentAsync();
         string token;
-        lock (Venue.Gate)
-        {
-            token = Venue.PrintAgents.Single(agent => agent.Name == Environment.MachineName).Token;
-            var order = new StubServiceOrder("o-1", "op-1", "7", "loc-1", "reg-1", "", "hall-1", "t-2", "Данияр", 3, "submitted", "", 140000, 1,
-                [new("l-1", "p-latte", "Латте", "шт", 1000, 140000, Modifiers: ["Ваниль"])]);
-            Venue.Orders.Add(order);
-            Venue.QueueKitchenJob(order, "submitted");
-        }
+        lock (Venue.Gate) token = Venue.PrintAgents.Single(agent => agent.Name == Environment.MachineName).Token;
+        var latte = viewModel.Menu.Single(product => product.Id == "p-latte");
+        viewModel.AddProduct(latte, [viewModel.ApplicableModifierGroups(latte)[0].Options[0]]);
+        viewModel.Table = "t-2";
+        await viewModel.SaveOrderAsync(true);
 
         var printed = new TaskCompletionSource<PrintAgentJob>(TaskCreationOptions.RunContinuationsAsynchronously);
         using var worker = new PrintAgentWorker(Server.ApiBaseUrl, token, job => { printed.TrySetResult(job); return Task.CompletedTask; }, () => ["Kitchen"], (_, _) => { }, null);
@@ -41,8 +38,8 @@ public class PrintAgentTests : StubTest
             Assert.False(second.Start());
 
         var ticket = PrintDocuments.Lines(await printed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Equal("ЗАКАЗ № 7", ticket[0].Trim());
-        Assert.Contains("Стол: Стол 2   Гостей: 3", ticket);
+        Assert.Equal("ЗАКАЗ № 1", ticket[0].Trim());
+        Assert.Contains("Стол: Стол 2   Гостей: 1", ticket);
         Assert.Contains("  + Ваниль", ticket);
         await Until(() => { lock (Venue.Gate) return Venue.PrintJobs.Single().Status == "printed"; });
     }

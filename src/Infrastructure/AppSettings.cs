@@ -14,4 +14,5 @@ public sealed record AppSettings
     public string? KitchenPrinter { get; init; }
     public bool AutoPrintKitchenTicket { get; init; } = true;
     public bool PrintAgentEnabled { get; init; }
+    public Domain.KaspiPosSettings KaspiPos { get; init; } = new();
 }

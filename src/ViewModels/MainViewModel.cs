@@ -177,6 +177,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         try
         {
             await QuietAsync(RefreshCoreAsync);
+            // Skipped while a user action runs, so a payment under way is not finished twice.
+            if (!IsBusy) await QuietAsync(RetryPendingFiscalAsync);
+            if (!IsBusy) await ReconcilePendingKaspiAsync();
         }
         finally
         {

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace RennoDex.Stubs;
 
 /// <summary>A receipt the cashbox issued; PostingParts has one id per receipt line.</summary>
-public sealed record KostKassaReceipt(string ExternalId, long ReceiptId, bool IsFiscal, string FiscalSign, decimal Total, IReadOnlyList<long> PostingParts);
+public sealed record KostKassaReceipt(string ExternalId, long ReceiptId, bool IsFiscal, string FiscalSign, IReadOnlyList<long> PostingParts);
 
 public sealed partial class DemoVenue
 {
@@ -31,7 +31,7 @@ public sealed class KostKassaSalesArea : IHttpsStubArea
             if (items.Count == 0 || total != body.GetProperty("payments").EnumerateArray().Sum(payment => payment.GetProperty("sum").GetDecimal()))
                 return KostKassaArea.Errors(400, "Сумма оплат не совпадает с суммой чека");
             var receipt = new KostKassaReceipt(externalId, venue.NextKostKassaId(), !venue.KostKassaNonFiscal,
-                venue.KostKassaNonFiscal ? "" : Random.Shared.NextInt64(1_000_000_000, 9_999_999_999).ToString(), total,
+                venue.KostKassaNonFiscal ? "" : Random.Shared.NextInt64(1_000_000_000, 9_999_999_999).ToString(),
                 [.. items.Select(_ => venue.NextKostKassaId())]);
             venue.KostKassaReceipts[externalId] = receipt;
             return KostKassaArea.Result(Body(receipt));

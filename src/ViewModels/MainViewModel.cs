@@ -186,6 +186,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             await QuietAsync(RefreshCoreAsync);
             if (!IsOffline) await QuietAsync(PollGuestPreordersAsync);
             if (!IsOffline) await QuietAsync(SyncQueueCoreAsync);
+            // Skipped while a user action runs, so a payment under way is not finished twice.
+            if (!IsBusy) await QuietAsync(RetryPendingFiscalAsync);
+            if (!IsBusy) await ReconcilePendingKaspiAsync();
         }
         finally
         {

@@ -1,7 +1,7 @@
 using RennoDex.Stubs;
 using RennoDex.Windows.Domain;
 using RennoDex.Windows.ViewModels;
-using StubSaleReceipt = RennoDex.Stubs.Model.SaleReceipt;
+using StubOrder = RennoDex.Stubs.Model.ServiceOrder;
 
 namespace RennoDex.Windows.Tests;
 
@@ -13,10 +13,6 @@ public class CashTests : StubTest
         await viewModel.LoginAsync(DemoVenue.Password);
         return viewModel;
     }
-
-    static StubSaleReceipt Sale(string method, long completedAt) =>
-        new("s-" + completedAt, "1", "paid", "", "loc-1", "reg-1", "Айгерим Кассир", method, 360000, 0, completedAt, "fiscalized",
-            [new(0, "p-latte", "Латте", "шт", 3000, 1000, 120000, 360000)]);
 
     [Fact]
     public async Task ShiftWithCashInAndACashSaleIsReportedClosedAndOpensOnlyOnce()
@@ -32,17 +28,22 @@ public class CashTests : StubTest
         await viewModel.CashEventAsync("cash_in");
         Assert.Equal([500m], Venue.KostKassaCashMovements);
 
-        // Stands in for paying an order in cash until the payment job lands: 3 600 ₸ in cash, one of three lattes refunded.
-        // A card sale of the previous shift stays out of the report.
-        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        lock (Venue.Gate) Venue.Sales.AddRange([Sale("card", now - 3_600_000), Sale("cash", now)]);
+        // Three lattes, 3 600 ₸ with 10% service: 3 960 ₸ paid in cash.
+        lock (Venue.Gate) Venue.Orders.Add(new StubOrder("o-1", "o-1", "1", "loc-1", "reg-1", "", "hall-1", "t-1", "Айгерим", 1, "ready", "", 360000, 1,
+            [new("l-1", "p-latte", "Латте", "шт", 3000, 120000)], "dine_in"));
+        await viewModel.RefreshAsync();
+        viewModel.OpenOrderDocument(viewModel.Orders.Single());
+        viewModel.EditSelectedOrder();
+        viewModel.BeginPayment();
+        viewModel.CashTendered = "4000";
+        await viewModel.PayOrderAsync("cash");
         await viewModel.RefreshCashReportAsync();
-        Assert.Equal(new CashShiftSummary(NetSales: 2400m, Checks: 1, Refunds: 1200m, Cash: 2400m, BankCard: 0m, MobilePayment: 0m, KaspiQr: 0m,
-            KaspiPos: 0m, CashIn: 500m, CashOut: 0m, ExpectedCash: 2900m), viewModel.CashSummary);
+        Assert.Equal(new CashShiftSummary(NetSales: 3960m, Checks: 1, Refunds: 0m, Cash: 3960m, BankCard: 0m, MobilePayment: 0m, KaspiQr: 0m,
+            KaspiPos: 0m, CashIn: 500m, CashOut: 0m, ExpectedCash: 4460m), viewModel.CashSummary);
 
         await viewModel.CloseShiftAsync();
         Assert.Equal("Смена закрыта", viewModel.ShiftStatus);
-        Assert.Equal(2900m, viewModel.CashSummary.ExpectedCash);
+        Assert.Equal(4460m, viewModel.CashSummary.ExpectedCash);
         Assert.False(Venue.KostKassa.ShiftOpen);
         Assert.Null(Venue.OpenShift("reg-1"));
 

@@ -8,8 +8,7 @@ public class CartTests : StubTest
     /// <summary>Signed in, with a latte with vanilla ×2 and a tea sent to the kitchen for table 1; the cart's lines and total as sent.</summary>
     async Task<(MainViewModel ViewModel, (string, int, long, string)[] Lines, string Total)> SentOrderAsync()
     {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        var viewModel = await SignedInAsync();
         // No printer here: the kitchen ticket is left to PrintingTests.
         viewModel.AutoPrintKitchenTicket = false;
         await viewModel.SavePrinterSettingsAsync();

@@ -7,13 +7,6 @@ namespace RennoDex.Windows.Tests;
 
 public class CashTests : StubTest
 {
-    async Task<MainViewModel> SignedInAsync()
-    {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
-        return viewModel;
-    }
-
     [Fact]
     public async Task ShiftWithCashInAndACashSaleIsReportedClosedAndOpensOnlyOnce()
     {

@@ -14,8 +14,7 @@ public class OrderDocumentTests : StubTest
             foreach (var (id, table) in new[] { ("101", "t-1"), ("102", "t-2") })
                 Venue.Orders.Add(new StubServiceOrder("o-" + id, "op-" + id, id, "loc-1", "reg-1", "", "hall-1", table, "Айгерим Сапарова", 2, "submitted", "",
                     120000, 1, [new StubOrderLine("l-" + id, "p-latte", "Латте", "шт", 1000, 120000)]));
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        var viewModel = await SignedInAsync();
         return viewModel;
     }
 

@@ -25,8 +25,7 @@ public class PaymentTests : StubTest
     async Task<MainViewModel> PayingAsync()
     {
         SeedOrder("o-1");
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        var viewModel = await SignedInAsync();
         viewModel.OpenOrderDocument(viewModel.Orders.Single());
         viewModel.EditSelectedOrder();
         viewModel.BeginPayment();

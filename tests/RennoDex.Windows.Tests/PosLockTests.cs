@@ -6,10 +6,9 @@ namespace RennoDex.Windows.Tests;
 
 public class PosLockTests : StubTest
 {
-    async Task<MainViewModel> SignedInAsync()
+    new async Task<MainViewModel> SignedInAsync()
     {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        var viewModel = await base.SignedInAsync();
         viewModel.SelectedPosUserId = "pu-2";
         return viewModel;
     }

@@ -13,13 +13,6 @@ public class PreorderTests : StubTest
     void SeedPreorder(string id) =>
         Venue.GuestPreorders.Add(new(id, "QR-" + id, "loc-1", "Основной зал", "Стол 2", "Алия", "", 2, "", "submitted", 560000, 0, 0, [Plov, Tea]));
 
-    async Task<MainViewModel> SignedInAsync()
-    {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
-        return viewModel;
-    }
-
     [Fact]
     public async Task ANewPreorderRaisesTheAlertUntilDismissedAndAgainForTheNextOne()
     {

@@ -20,8 +20,7 @@ public class PrintAgentTests : StubTest
     [Fact]
     public async Task AnOrderSentToTheKitchenIsPrintedByTheAgentAndMarkedPrinted()
     {
-        using var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        using var viewModel = await SignedInAsync();
         // Registers the agent; keeping its token needs DPAPI, which exists on Windows only.
         await viewModel.SavePrintAgentAsync();
         string token;

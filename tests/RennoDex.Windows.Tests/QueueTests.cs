@@ -8,8 +8,7 @@ public class QueueTests : StubTest
     /// <summary>Signed in, a tea for table 1 sent to the kitchen while the stand-in was stopped; the stand-in runs again.</summary>
     async Task<MainViewModel> OfflineOrderAsync()
     {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        var viewModel = await SignedInAsync();
         viewModel.AddProduct(viewModel.Menu.Single(product => product.Id == "p-tea"), null);
         viewModel.Table = "t-1";
         await Server.StopAsync();

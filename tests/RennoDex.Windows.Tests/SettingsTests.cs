@@ -5,13 +5,6 @@ namespace RennoDex.Windows.Tests;
 
 public class SettingsTests : StubTest
 {
-    async Task<MainViewModel> SignedInAsync()
-    {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
-        return viewModel;
-    }
-
     [Fact]
     public async Task KostKassaSettingsAreSavedForTheRegisterAndTestedAgainstKostKassa()
     {

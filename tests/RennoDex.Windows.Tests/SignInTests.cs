@@ -5,13 +5,6 @@ namespace RennoDex.Windows.Tests;
 
 public class SignInTests : StubTest
 {
-    async Task<MainViewModel> SignedInAsync()
-    {
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
-        return viewModel;
-    }
-
     [Fact]
     public async Task SignInLoadsTheBootstrapAndStartsOfflineFromTheCacheWhenTheServerIsGone()
     {
@@ -50,8 +43,7 @@ public class SignInTests : StubTest
     public async Task NoServerAndNoCacheLeavesTheLoginFormOffline()
     {
         await Server.StopAsync();
-        using var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        using var viewModel = await SignedInAsync();
         Assert.False(viewModel.IsAuthenticated);
         Assert.True(viewModel.IsOffline);
         Assert.True(viewModel.MessageIsError);

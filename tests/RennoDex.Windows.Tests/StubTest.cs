@@ -1,5 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using RennoDex.Stubs;
+using RennoDex.Windows.ViewModels;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -19,6 +20,14 @@ public abstract class StubTest : IAsyncLifetime
         using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         root.Open(OpenFlags.ReadWrite);
         root.Add(X509CertificateLoader.LoadCertificate(StubServer.Certificate.RawData));
+    }
+
+    /// <summary>A view model signed in to the stand-in as the login form does it.</summary>
+    protected async Task<MainViewModel> SignedInAsync()
+    {
+        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
+        await viewModel.LoginAsync(DemoVenue.Password);
+        return viewModel;
     }
 
     public virtual async Task InitializeAsync()

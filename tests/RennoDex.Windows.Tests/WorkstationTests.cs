@@ -6,13 +6,11 @@ namespace RennoDex.Windows.Tests;
 
 public class WorkstationTests : StubTest
 {
-    async Task<MainViewModel> SignedInAsync()
+    new async Task<MainViewModel> SignedInAsync()
     {
         // The manifest address is a workstation setting; here it points at the HTTPS stand-in.
         await new LocalStore().SaveSettingsAsync(new AppSettings { UpdateManifestUrl = Server.HttpsBaseUrl + "updates/windows/manifest.json" });
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
-        return viewModel;
+        return await base.SignedInAsync();
     }
 
     [Fact]

@@ -21,7 +21,7 @@ public static class PaymentsArea
         if (index < 0) return Stub.Error("order_not_found", 404);
         var order = venue.Orders[index];
         if (order.Status is "paid" or "cancelled") return Stub.Error("order_not_payable", 409);
-        var percent = order.IsVip || order.OrderType == "pickup" ? 0m : venue.DineInServiceChargePercent;
+        var percent = order.IsVip || order.OrderType == "takeaway" ? 0m : venue.DineInServiceChargePercent;
         var total = order.TotalTiyn + (long)Math.Round(order.TotalTiyn * percent / 100m, MidpointRounding.AwayFromZero);
         if (body.GetProperty("amountTiyn").GetInt64() != total) return Stub.Error("payment_amount_mismatch");
 

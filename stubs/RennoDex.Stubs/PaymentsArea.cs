@@ -58,6 +58,7 @@ public static class PaymentsArea
                 : null,
             tendered, Math.Max(0, tendered - total));
         venue.Sales.Add(sale);
+        if (fiscal.ValueKind != JsonValueKind.Object) venue.FiscalOperations.Add(new FiscalOperation(operationId, "sale", sale.Id, method, "failed", ErrorCode: "fiscal_receipt_missing"));
         venue.SaleOperations[operationId] = sale.Id;
         venue.Orders[index] = order with { Status = "paid", Version = order.Version + 1 };
         return Results.Json(new { ok = true, id = sale.Id });

@@ -189,6 +189,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // Skipped while a user action runs, so a payment under way is not finished twice.
             if (!IsBusy) await QuietAsync(RetryPendingFiscalAsync);
             if (!IsBusy) await ReconcilePendingKaspiAsync();
+            if (!IsBusy) await QuietAsync(ResendFiscalReturnsAsync);
         }
         finally
         {

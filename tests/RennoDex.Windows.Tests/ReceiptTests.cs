@@ -1,0 +1,63 @@
+using RennoDex.Stubs;
+using RennoDex.Windows.Infrastructure;
+using RennoDex.Windows.ViewModels;
+using StubOrder = RennoDex.Stubs.Model.ServiceOrder;
+
+namespace RennoDex.Windows.Tests;
+
+public class ReceiptTests : StubTest
+{
+    async Task<MainViewModel> PaidAsync()
+    {
+        lock (Venue.Gate) Venue.Orders.Add(new StubOrder("o-1", "o-1", "1", "loc-1", "reg-1", "shift-1", "hall-1", "t-1", "Айгерим", 2, "ready", "", 441000, 1,
+            [new("l-1", "p-latte", "Латте", "шт", 2000, 120000, Modifiers: []), new("l-2", "p-plov", "Плов", "порц", 1000, 250000, Modifiers: [])], "dine_in"));
+        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
+        await viewModel.LoginAsync(DemoVenue.Password);
+        viewModel.OpenOrderDocument(viewModel.Orders.Single());
+        viewModel.EditSelectedOrder();
+        viewModel.BeginPayment();
+        viewModel.CashTendered = "5000";
+        await viewModel.PayOrderAsync("cash");
+        return viewModel;
+    }
+
+    [Fact]
+    public async Task APartialRefundLeavesTheRestRefundableAFullOneNothingAndAnEmptySelectionIsRefused()
+    {
+        using var viewModel = await PaidAsync();
+        viewModel.OpenReceipt(viewModel.RecentSales.Single());
+        foreach (var line in viewModel.RefundLines) line.Selected = false;
+        await viewModel.RefundSelectedAsync();
+        Assert.Equal("Выберите позиции и количество для возврата", viewModel.Message);
+
+        viewModel.RefundLines[0].Selected = true;
+        viewModel.RefundLines[0].Quantity = 1;
+        await viewModel.RefundSelectedAsync();
+        Assert.Equal(("Возврат проведён", "partially_refunded", true), (viewModel.Message, viewModel.SelectedReceipt!.Status, viewModel.SelectedReceipt.CanRefund));
+        Assert.Equal([1000, 1000], viewModel.RefundLines.Select(line => line.Line.RemainingMilli));
+        Assert.Empty(Venue.KostKassaReturnedReceipts);
+
+        // Every remaining line is selected with all of it: Kost Kassa returns the receipt whole.
+        await viewModel.RefundSelectedAsync();
+        Assert.Equal(("refunded", false, 0, 1), (viewModel.SelectedReceipt.Status, viewModel.SelectedReceipt.CanRefund, viewModel.RefundLines.Count, Venue.KostKassaReturnedReceipts.Count));
+        Assert.Empty(await new LocalStore().PendingFiscalReturnsAsync());
+    }
+
+    [Fact]
+    public async Task AFailedFiscalOperationRetriedBecomesFiscalized()
+    {
+        // Kost Kassa off and non-fiscal sales allowed: the sale is recorded without a receipt.
+        lock (Venue.Gate) Venue.FiscalSettings["reg-1"] = new(BaseUrl: Venue.HttpsBaseUrl, CashboxId: "1", Token: KostKassaCashbox.DemoToken, AllowNonFiscal: true);
+        using var viewModel = await PaidAsync();
+        var operation = viewModel.FiscalOperations.Single();
+        Assert.Equal(("failed", "not_required"), (operation.Status, viewModel.RecentSales.Single().FiscalStatus));
+
+        lock (Venue.Gate) Venue.FiscalSettings.Remove("reg-1");
+        await viewModel.RetryFiscalAsync(operation);
+        var receipt = Venue.KostKassaReceipts[operation.OperationId];
+        var sale = viewModel.RecentSales.Single();
+        Assert.Equal(("Продажа фискализирована", "fiscalized", receipt.FiscalSign, "fiscalized"),
+            (viewModel.Message, sale.FiscalStatus, sale.Fiscal?.FiscalSign, viewModel.FiscalOperations.Single().Status));
+        Assert.Equal(receipt.PostingParts.Cast<long?>(), sale.Lines.Select(line => line.PostingPartId));
+    }
+}

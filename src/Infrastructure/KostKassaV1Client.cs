@@ -176,9 +176,9 @@ public sealed partial class KostKassaV1Client : IDisposable
         if (receipt.Fiscal is null || (string.IsNullOrWhiteSpace(receipt.Fiscal.ReceiptId) && string.IsNullOrWhiteSpace(receipt.Fiscal.FiscalSign)))
             throw new KostKassaException("У исходной продажи нет номера или фискального признака Кост Касса");
         if (selectedLines.Count == 0) throw new ArgumentException("Не выбраны позиции возврата");
-        // Full refund only when every line with a remaining quantity is selected with exactly that
-        // remaining quantity; then no items are sent and the whole original receipt is returned.
-        var fullReceipt = receipt.Lines.Where(line => line.RemainingMilli > 0).All(line => selectedLines.Any(selected => selected.Line.Index == line.Index && selected.QuantityMilli == line.RemainingMilli));
+        // Full refund only when nothing was refunded before and every line is selected with its
+        // whole quantity; then no items are sent and the whole original receipt is returned.
+        var fullReceipt = receipt.Lines.All(line => line.RefundedMilli == 0) && receipt.Lines.Where(line => line.RemainingMilli > 0).All(line => selectedLines.Any(selected => selected.Line.Index == line.Index && selected.QuantityMilli == line.RemainingMilli));
         KostFiscalReturnItem[] returnedItems = [];
         object? partialItems = null;
         if (!fullReceipt)

@@ -11,8 +11,7 @@ public class ReceiptTests : StubTest
     {
         lock (Venue.Gate) Venue.Orders.Add(new StubOrder("o-1", "o-1", "1", "loc-1", "reg-1", "shift-1", "hall-1", "t-1", "Айгерим", 2, "ready", "", 441000, 1,
             [new("l-1", "p-latte", "Латте", "шт", 2000, 120000, Modifiers: []), new("l-2", "p-plov", "Плов", "порц", 1000, 250000, Modifiers: [])], "dine_in"));
-        var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email };
-        await viewModel.LoginAsync(DemoVenue.Password);
+        var viewModel = await SignedInAsync();
         viewModel.OpenOrderDocument(viewModel.Orders.Single());
         viewModel.EditSelectedOrder();
         viewModel.BeginPayment();
@@ -37,9 +36,9 @@ public class ReceiptTests : StubTest
         Assert.Equal([1000, 1000], viewModel.RefundLines.Select(line => line.Line.RemainingMilli));
         Assert.Empty(Venue.KostKassaReturnedReceipts);
 
-        // Every remaining line is selected with all of it: Kost Kassa returns the receipt whole.
+        // The rest goes back by its posting parts too: after a partial refund the receipt is never returned whole.
         await viewModel.RefundSelectedAsync();
-        Assert.Equal(("refunded", false, 0, 1), (viewModel.SelectedReceipt.Status, viewModel.SelectedReceipt.CanRefund, viewModel.RefundLines.Count, Venue.KostKassaReturnedReceipts.Count));
+        Assert.Equal(("refunded", false, 0, 0), (viewModel.SelectedReceipt.Status, viewModel.SelectedReceipt.CanRefund, viewModel.RefundLines.Count, Venue.KostKassaReturnedReceipts.Count));
         Assert.Empty(await new LocalStore().PendingFiscalReturnsAsync());
     }
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using RennoDex.Windows.Domain;
 using RennoDex.Windows.Infrastructure;
@@ -44,9 +43,7 @@ public sealed partial class MainViewModel
     /// </summary>
     public async Task CashEventAsync(string kind)
     {
-        // "500", "500.50" and "500,50" are read as tenge.
-        var amountTiyn = decimal.TryParse(CashAmount.Trim().Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var tenge)
-            ? (long)decimal.Round(tenge * 100m) : 0;
+        var amountTiyn = TengeToTiyn(CashAmount);
         if (amountTiyn <= 0)
         {
             Show("Укажите сумму больше нуля", true);
@@ -64,7 +61,9 @@ public sealed partial class MainViewModel
         }
     }
 
-    public Task RefreshCashReportAsync() => RunAsync(async () => ApplyCashReport(await _api.GetCashAsync(LocationId, RegisterId, _lifetime.Token)));
+    public Task RefreshCashReportAsync() => RunAsync(LoadCashReportAsync);
+
+    private async Task LoadCashReportAsync() => ApplyCashReport(await _api.GetCashAsync(LocationId, RegisterId, _lifetime.Token));
 
     /// <summary>Null when Kost Kassa is off for the register.</summary>
     private async Task<KostKassaV1Client?> KostKassaClientAsync()

@@ -27,14 +27,31 @@ public sealed partial class MainViewModel
     /// <summary>Tenge as typed by the cashier, e.g. "5000" or "4999,50".</summary>
     public string CashTendered { get => _cashTendered; set { Set(ref _cashTendered, value); OnPropertyChanged(nameof(CashChangeText)); } }
     public string CashChangeText => Money(Math.Max(0, CashTenderedTiyn - _paymentTotalTiyn));
-    private long CashTenderedTiyn => decimal.TryParse(CashTendered.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var tenge) && tenge > 0 ? (long)Math.Round(tenge * 100m) : 0;
+    private long CashTenderedTiyn => TengeToTiyn(CashTendered);
 
     private static string Money(long tiyn) => $"{tiyn / 100m:N2} ₸";
 
+    /// <summary>Tenge as typed ("500", "500.50" or "500,50") in tiyn; 0 for anything else or not above zero.</summary>
+    private static long TengeToTiyn(string text) =>
+        decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var tenge) && tenge > 0 ? (long)Math.Round(tenge * 100m) : 0;
+
+    /// <summary>The service charge as a receipt line of its own.</summary>
+    private static OrderLine ServiceChargeLine(long tiyn) =>
+        new() { Id = "service-charge", ProductId = "service-charge", ProductName = "Обслуживание", Unit = "услуга", UnitPriceTiyn = tiyn };
+
     /// <summary>
-    /// Opens the payment panel for the current order: the discount is what the server's total
-    /// leaves off the lines, and the bootstrap's service charge applies to dine-in orders except VIP.
+    /// An order's bill: the discount is what the server's total leaves off the lines, and the
+    /// bootstrap's service charge applies to dine-in orders except VIP.
     /// </summary>
+    private (long Subtotal, long Discount, decimal ServiceChargePercent, long ServiceCharge, long Total) OrderBill(ServiceOrder order)
+    {
+        var subtotal = order.Lines.Where(line => line.Status == "active").Sum(line => line.LineTotalTiyn);
+        var percent = order.IsVip || order.OrderType is OrderTypePickup ? 0m : _bootstrap?.DineInServiceChargePercent ?? 0m;
+        var serviceCharge = (long)Math.Round(order.TotalTiyn * percent / 100m, MidpointRounding.AwayFromZero);
+        return (subtotal, Math.Max(0, subtotal - order.TotalTiyn), percent, serviceCharge, order.TotalTiyn + serviceCharge);
+    }
+
+    /// <summary>Opens the payment panel for the current order's bill.</summary>
     public void BeginPayment()
     {
         if (_currentOrder is not { } order)
@@ -42,11 +59,7 @@ public sealed partial class MainViewModel
             Show("Откройте сохранённый заказ для оплаты", true);
             return;
         }
-        _paymentSubtotalTiyn = order.Lines.Where(line => line.Status == "active").Sum(line => line.LineTotalTiyn);
-        _paymentDiscountTiyn = Math.Max(0, _paymentSubtotalTiyn - order.TotalTiyn);
-        var percent = order.IsVip || order.OrderType is OrderTypePickup ? 0m : _bootstrap?.DineInServiceChargePercent ?? 0m;
-        _paymentServiceChargeTiyn = (long)Math.Round(order.TotalTiyn * percent / 100m, MidpointRounding.AwayFromZero);
-        _paymentTotalTiyn = order.TotalTiyn + _paymentServiceChargeTiyn;
+        (_paymentSubtotalTiyn, _paymentDiscountTiyn, _, _paymentServiceChargeTiyn, _paymentTotalTiyn) = OrderBill(order);
         _cashTendered = "";
         IsPaymentOpen = true;
         OnPropertyChanged(string.Empty);
@@ -80,7 +93,7 @@ public sealed partial class MainViewModel
             // The service charge is a receipt line of its own, so the lines add up to the total
             // before the discount.
             if (_paymentServiceChargeTiyn > 0)
-                lines.Add(new OrderLine { Id = "service-charge", ProductId = "service-charge", ProductName = "Обслуживание", Unit = "услуга", UnitPriceTiyn = _paymentServiceChargeTiyn });
+                lines.Add(ServiceChargeLine(_paymentServiceChargeTiyn));
             // A sale of this order left by a failed report goes on as it was, so it is never fiscalized twice.
             var sale = (await _store.PendingFiscalAsync(_lifetime.Token)).FirstOrDefault(item => item.OrderId == order.Id && item.PaymentMethod != "kaspi_pos")
                 ?? new PendingFiscalSale("fiscal:" + operationId, order.Id, operationId, order.ShiftId, RegisterId, method, _paymentTotalTiyn,

@@ -56,8 +56,7 @@ public sealed partial class MainViewModel
 
     /// <summary>
     /// The order is taken again from the server first, so the paper shows its current lines;
-    /// offline, the copy at hand is printed. The service charge is the venue's dine-in rate, none
-    /// for VIP and pickup orders.
+    /// offline, the copy at hand is printed. Its totals are the bill the payment panel shows.
     /// </summary>
     private async Task PrintOrderForGuestAsync(ServiceOrder order, string eventType, string title)
     {
@@ -65,10 +64,8 @@ public sealed partial class MainViewModel
         order = Orders.FirstOrDefault(item => item.Id == order.Id) ?? order;
         var lines = order.Lines.Where(line => line.Status == "active")
             .Select(line => new PrintAgentReceiptLine(line.ProductName, line.Unit, line.QuantityMilli, line.UnitPriceTiyn, line.LineTotalTiyn, line.ProductId, line.Modifiers)).ToArray();
-        var subtotal = lines.Sum(line => line.LineTotalTiyn);
-        var percent = order.IsVip || order.OrderType == OrderTypePickup ? 0m : _bootstrap?.DineInServiceChargePercent ?? 0m;
-        var serviceCharge = (long)Math.Round(subtotal * percent / 100m, MidpointRounding.AwayFromZero);
-        var guestOrder = new PrintAgentGuestOrder(LocationName, "", "", subtotal, 0, percent, serviceCharge, subtotal + serviceCharge, lines, IsVip: order.IsVip);
+        var bill = OrderBill(order);
+        var guestOrder = new PrintAgentGuestOrder(LocationName, "", "", bill.Subtotal, bill.Discount, bill.ServiceChargePercent, bill.ServiceCharge, bill.Total, lines, IsVip: order.IsVip);
         if (TryPrint(LocalJob(_settings, false, $"{title} {order.Number}", DocumentPayload(order.Id, order.Number, eventType, order) with { GuestOrder = guestOrder }), title + " не напечатан"))
             Show(title + " отправлен на принтер");
     }

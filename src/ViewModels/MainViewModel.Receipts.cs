@@ -131,7 +131,7 @@ public sealed partial class MainViewModel
             var subtotal = lines.Sum(line => line.LineTotalTiyn);
             // The sale's lines leave out the service charge, which the receipt carries as a line of its own.
             if (receipt.TotalTiyn > subtotal)
-                lines.Add(new OrderLine { ProductId = "service-charge", ProductName = "Обслуживание", Unit = "услуга", UnitPriceTiyn = receipt.TotalTiyn - subtotal });
+                lines.Add(ServiceChargeLine(receipt.TotalTiyn - subtotal));
             using var kassa = new KostKassaV1Client(await _api.KostKassaSettingsAsync(receipt.RegisterId, _lifetime.Token));
             var fiscal = await kassa.CreateReceiptAsync(operation.OperationId, lines, lines.Sum(line => line.LineTotalTiyn), receipt.TotalTiyn, receipt.PaymentMethod, _lifetime.Token);
             if (fiscal.Status is not ("fiscalized" or "fiscalized_offline")) throw new KostKassaException("Кост Касса не присвоила чеку фискальный признак");

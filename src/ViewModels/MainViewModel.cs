@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             }
             await RefreshCoreAsync();
             await QuietAsync(LoadKostKassaSettingsAsync);
-            await QuietAsync(async () => ApplyCashReport(await _api.GetCashAsync(LocationId, RegisterId, _lifetime.Token)));
+            await QuietAsync(LoadCashReportAsync);
             IsAuthenticated = true;
             Navigate("pos");
             Show("Вход выполнен");

@@ -1,6 +1,7 @@
 // Stands in for the RennoDex API's order payment (mobile action pay_order): checks the amount and the fiscal data, records the sale and marks the order paid.
 using System.Text.Json;
 using RennoDex.Stubs.Model;
+using static RennoDex.Stubs.KostKassaArea;
 
 namespace RennoDex.Stubs;
 
@@ -63,7 +64,4 @@ public static class PaymentsArea
         venue.Orders[index] = order with { Status = "paid", Version = order.Version + 1 };
         return Results.Json(new { ok = true, id = sale.Id });
     }
-
-    static string Text(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
 }

@@ -31,8 +31,8 @@ public sealed class PreordersArea : IStubArea
         var hall = venue.Halls.First(hall => hall.LocationId == preorder.LocationId && hall.Name == preorder.HallName);
         var table = venue.Tables.First(table => table.HallId == hall.Id && table.Name == preorder.TableName);
         var id = Guid.NewGuid().ToString("N");
-        venue.Orders.Add(new ServiceOrder(id, id, (venue.Orders.Count + 1).ToString(), preorder.LocationId, KostKassaArea.Text(body, "registerId"), "", hall.Id, table.Id,
-            session.Account.Profile.DisplayName, preorder.Guests, "submitted", preorder.Comment, preorder.Lines.Sum(line => line.LineTotalTiyn), 1, OrderLines(preorder.Lines), "dine_in"));
+        venue.StoreOrder(new ServiceOrder(id, id, venue.NextOrderNumber(), preorder.LocationId, KostKassaArea.Text(body, "registerId"), "", hall.Id, table.Id,
+            session.Account.Profile.DisplayName, preorder.Guests, "submitted", preorder.Comment, 0, 0, OrderLines(preorder.Lines), "dine_in"));
         venue.GuestPreorders[index] = preorder with { Status = "accepted", ServiceOrderId = id };
         return Results.Json(new { ok = true, id });
     }
@@ -47,7 +47,7 @@ public sealed class PreordersArea : IStubArea
         return Results.Json(new { ok = true });
     }
 
-    /// <summary>Appends the addition's lines to its order, which gets a new version.</summary>
+    /// <summary>Appends the addition's lines to its order, which gets a new version and total.</summary>
     [MobileAction("accept_guest_order_addition")]
     static IResult AcceptAddition(DemoVenue venue, JsonElement body)
     {
@@ -58,13 +58,8 @@ public sealed class PreordersArea : IStubArea
         var orderIndex = venue.Orders.FindIndex(order => order.Id == addition.OrderId);
         if (orderIndex < 0) return Stub.Error("order_not_found", 404);
         var order = venue.Orders[orderIndex];
-        if (order.Status is not ("draft" or "submitted" or "ready")) return Stub.Error("order_not_editable", 409);
-        venue.Orders[orderIndex] = order with
-        {
-            Lines = [.. order.Lines, .. OrderLines(addition.Lines)],
-            TotalTiyn = order.TotalTiyn + addition.Lines.Sum(line => line.LineTotalTiyn),
-            Version = order.Version + 1
-        };
+        if (!DemoVenue.IsEditable(order)) return Stub.Error("order_not_editable", 409);
+        venue.StoreOrder(order with { Lines = [.. order.Lines, .. OrderLines(addition.Lines)] });
         venue.GuestOrderAdditions[index] = addition with { Status = "accepted" };
         return Results.Json(new { ok = true, id = order.Id });
     }

@@ -29,8 +29,8 @@ public sealed class RefundsArea : IStubArea
                 var fiscal = body.GetProperty("fiscalReturn");
                 if (fiscal.ValueKind != JsonValueKind.Object || Text(fiscal, "receiptId") == "" || Text(fiscal, "fiscalSign") == "" || Text(fiscal, "originalFiscalSign") != sale.Fiscal.FiscalSign)
                     return Stub.Error("fiscal_return_confirmation_invalid");
-                // A whole return carries no items; a partial one carries the posting part of each refunded line.
-                var whole = sale.Lines.All(line => refunded.GetValueOrDefault(line.Index) == line.QuantityMilli - line.RefundedMilli);
+                // A whole return (the first refund, of everything) carries no items; any other carries the posting part of each refunded line.
+                var whole = sale.Lines.All(line => line.RefundedMilli == 0 && refunded.GetValueOrDefault(line.Index) == line.QuantityMilli);
                 var items = fiscal.GetProperty("returnedItems").EnumerateArray().Select(item => (item.GetProperty("lineIndex").GetInt32(), item.GetProperty("postingPartId").GetInt64())).ToHashSet();
                 if (!whole && !items.SetEquals(sale.Lines.Where(line => refunded.ContainsKey(line.Index)).Select(line => (line.Index, line.PostingPartId ?? 0))))
                     return Stub.Error("fiscal_return_items_mismatch");

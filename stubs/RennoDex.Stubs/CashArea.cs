@@ -29,8 +29,7 @@ public sealed class CashArea : IStubArea
         api.MapGet("cash", (HttpContext http, string registerId) => venue.SignedIn(http, _ => Report(venue, venue.OpenShift(registerId))));
         api.MapPost("cash", (HttpContext http, JsonElement body) => venue.SignedIn(http, _ =>
         {
-            var registerId = body.TryGetProperty("registerId", out var register) ? register.GetString() ?? "" : "";
-            var action = body.TryGetProperty("action", out var name) ? name.GetString() : "";
+            var (registerId, action) = (KostKassaArea.Text(body, "registerId"), KostKassaArea.Text(body, "action"));
             var shift = venue.OpenShift(registerId);
             if (action == "open_shift")
             {

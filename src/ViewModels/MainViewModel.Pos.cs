@@ -41,7 +41,12 @@ public sealed partial class MainViewModel
         });
     }
 
-    public void LockPos() => SetPosSession(null);
+    /// <summary>Locks the till; the deadline of the last kitchen send goes with the staff member who made it.</summary>
+    public void LockPos()
+    {
+        _postKitchenLockDeadline = null;
+        SetPosSession(null);
+    }
 
     /// <summary>Called by the window every second: once the deadline set after a kitchen send has passed, the till locks.</summary>
     public void CheckPostKitchenLock()

@@ -33,6 +33,7 @@ public sealed partial class MainViewModel
     /// </summary>
     private async Task SyncQueueCoreAsync()
     {
+        await ResumeOfflineSessionAsync();
         var pending = await _store.PendingAsync(_lifetime.Token);
         int sent = 0, refused = 0;
         for (var index = 0; index < pending.Count; index++)
@@ -45,13 +46,14 @@ public sealed partial class MainViewModel
                 await _store.CompleteAsync(pending[index].Id, _lifetime.Token);
                 sent++;
             }
-            catch (ApiException exception)
+            catch (ApiException exception) when (exception.StatusCode != 401)
             {
                 IsOffline = false;
                 await _store.MarkFailedAsync(pending[index].Id, exception.Message, true, _lifetime.Token);
                 refused++;
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException && !_lifetime.IsCancellationRequested)
+            // Without a session (401) the action was not refused: it stays pending like one the network lost.
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or ApiException { StatusCode: 401 } && !_lifetime.IsCancellationRequested)
             {
                 IsOffline = true;
                 foreach (var action in pending.Skip(index))

@@ -31,6 +31,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private string _serverAddress = "";
     private string _email = "";
     private string _currentPage = "pos";
+    /// <summary>The password of a sign-in that started offline, in memory only, until the server takes it.</summary>
+    private string? _offlinePassword;
 
     public MainViewModel() => _initialized = LoadSettingsAsync();
 
@@ -94,6 +96,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             _settings = _settings with { ServerUrl = ServerAddress.Trim(), Email = Email.Trim() };
             await _store.SaveSettingsAsync(_settings, _lifetime.Token);
+            QueuedActions = await _store.AllQueuedAsync(_lifetime.Token);
             _api.Dispose();
             _api = new ApiClient(_settings.ServerUrl);
             try
@@ -107,6 +110,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 ApplyBootstrap(cached);
                 IsOffline = true;
                 IsAuthenticated = true;
+                _offlinePassword = password;
                 Show("Сервер недоступен: показаны сохранённые данные", true);
                 return;
             }
@@ -114,13 +118,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             await QuietAsync(LoadKostKassaSettingsAsync);
             await QuietAsync(LoadCashReportAsync);
             IsAuthenticated = true;
-            Navigate("pos");
             Show("Вход выполнен");
         });
     }
 
     public async Task LogoutAsync()
     {
+        ClosePayment();
+        CloseOrderDocument();
+        ClearCart();
+        MessageDismiss();
+        _offlinePassword = null;
         await RunAsync(() => _api.LogoutAsync(_lifetime.Token));
         IsAuthenticated = false;
         _bootstrap = null;
@@ -156,11 +164,20 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     private async Task RefreshCoreAsync()
     {
+        await ResumeOfflineSessionAsync();
         var bootstrap = await _api.BootstrapAsync(_settings.LocationId, _settings.RegisterId, _lifetime.Token);
         ApplyBootstrap(bootstrap);
         await LoadPosUsersAsync();
         IsOffline = false;
         await _store.SaveBootstrapAsync(bootstrap, _lifetime.Token);
+    }
+
+    /// <summary>After an offline start, signs in with the password given then once the server answers.</summary>
+    private async Task ResumeOfflineSessionAsync()
+    {
+        if (_offlinePassword is null) return;
+        await _api.LoginAsync(_settings.Email, _offlinePassword, _lifetime.Token);
+        _offlinePassword = null;
     }
 
     private void ApplyBootstrap(Bootstrap bootstrap)
@@ -278,18 +295,22 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // With no new lines the second step only moves the existing order on ("transition_order");
         // otherwise the added lines are confirmed.
         var submitPayload = new { action = additions.Length == 0 ? "transition_order" : "confirm_order", orderId, operationId = Guid.NewGuid().ToString() };
+        // The cart is done with once the order is sent or queued; a kitchen send, queued too, locks the till 30 s later.
+        void CloseCart()
+        {
+            ClearCart();
+            if (submit) _postKitchenLockDeadline = DateTimeOffset.Now.AddSeconds(30);
+        }
         // Offline, the save and the kitchen step are both queued, so the order reaches the kitchen on the next sync.
-        if (await SendOrQueueAsync(payload, submit ? [submitPayload] : []) is not { } saved) { ClearCart(); return; }
+        if (await SendOrQueueAsync(payload, submit ? [submitPayload] : []) is not { } saved) { CloseCart(); return; }
         var savedId = saved.TryGetProperty("id", out var savedIdValue) ? savedIdValue.GetString() ?? orderId : orderId;
         if (submit)
         {
             // The commit call targets the id the server returned from the save, falling back to
             // the client order id when the response has no string "id".
-            if (await SendOrQueueAsync(submitPayload with { orderId = savedId }) is null) { ClearCart(); return; }
+            if (await SendOrQueueAsync(submitPayload with { orderId = savedId }) is null) { CloseCart(); return; }
         }
-        ClearCart();
-        if (submit)
-            _postKitchenLockDeadline = DateTimeOffset.Now.AddSeconds(30);
+        CloseCart();
         // Refresh before printing so the ticket is taken from the server's copy of the order in
         // Orders.
         await RefreshCoreAsync();

@@ -59,6 +59,9 @@ public class PosLockTests : StubTest
         viewModel.CheckPostKitchenLock();
         Assert.False(viewModel.IsPosUnlocked);
 
+        // Locking drops the deadline, so it never locks the next staff member out.
+        SetField(viewModel, "_postKitchenLockDeadline", (DateTimeOffset?)DateTimeOffset.Now.AddSeconds(-1));
+        viewModel.LockPos();
         await viewModel.UnlockPosAsync("2222");
         viewModel.CheckPostKitchenLock();
         Assert.True(viewModel.IsPosUnlocked);

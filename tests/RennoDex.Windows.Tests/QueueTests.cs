@@ -25,6 +25,8 @@ public class QueueTests : StubTest
         Assert.Equal("Нет связи с сервером RennoDex: операция сохранена и будет отправлена, когда связь восстановится", viewModel.Message);
         Assert.Empty(viewModel.Cart);
         Assert.Equal(2, viewModel.QueuedActions.Count);
+        // A queued kitchen send locks the till like any other.
+        Assert.NotNull(typeof(MainViewModel).GetField("_postKitchenLockDeadline", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(viewModel));
 
         await viewModel.MaintenanceAsync();
         Assert.False(viewModel.IsOffline);
@@ -47,9 +49,14 @@ public class QueueTests : StubTest
         lock (Venue.Gate) Assert.Empty(Venue.Orders);
 
         lock (Venue.Gate) Venue.Tables.Add(table);
-        foreach (var action in viewModel.QueuedActions) await viewModel.RetryQueuedAsync(action);
-        Assert.Empty(viewModel.QueuedActions);
-        Assert.Equal("submitted", Assert.Single(viewModel.Orders).Status);
+        // Started offline, sign-in lists the outbox; a retry once the server is back signs in first.
+        await Server.StopAsync();
+        using var offline = await SignedInAsync();
+        Assert.Equal(2, offline.QueuedActions.Count);
+        await Server.RestartAsync();
+        foreach (var action in offline.QueuedActions) await offline.RetryQueuedAsync(action);
+        Assert.Empty(offline.QueuedActions);
+        Assert.Equal("submitted", Assert.Single(offline.Orders).Status);
     }
 
     [Fact]

@@ -8,8 +8,12 @@ public class SignInTests : StubTest
     [Fact]
     public async Task SignInLoadsTheBootstrapAndStartsOfflineFromTheCacheWhenTheServerIsGone()
     {
-        using (var viewModel = await SignedInAsync())
+        using (var viewModel = new MainViewModel { ServerAddress = Server.ApiBaseUrl, Email = DemoVenue.Email })
         {
+            // The --print-agent-setup window opens on the profile page, and sign-in keeps it there.
+            viewModel.Navigate("profile");
+            await viewModel.LoginAsync(DemoVenue.Password);
+            Assert.Equal("profile", viewModel.CurrentPage);
             Assert.True(viewModel.IsAuthenticated);
             Assert.False(viewModel.IsOffline);
             Assert.Equal(("Демо-кафе", "Касса 1", "Айгерим Кассир"), (viewModel.LocationName, viewModel.RegisterName, viewModel.Profile?.DisplayName));
@@ -26,6 +30,11 @@ public class SignInTests : StubTest
         Assert.True(offline.IsOffline);
         Assert.True(offline.MessageIsError);
         Assert.Equal(5, offline.Menu.Count);
+
+        // Once the server is back, the session started offline signs in again.
+        await Server.RestartAsync();
+        await offline.MaintenanceAsync();
+        Assert.False(offline.IsOffline);
     }
 
     [Fact]
@@ -71,8 +80,11 @@ public class SignInTests : StubTest
         viewModel.MessageDismiss();
         Assert.False(viewModel.HasMessage);
 
+        viewModel.AddProduct(viewModel.Menu[0], null);
+        viewModel.BeginPayment();
         await viewModel.LogoutAsync();
         Assert.False(viewModel.IsAuthenticated);
+        Assert.Equal((0, false), (viewModel.Cart.Count, viewModel.HasMessage));
         Assert.Empty(Venue.Sessions);
         await viewModel.MaintenanceAsync();
         Assert.Empty(viewModel.Menu);

@@ -12,13 +12,14 @@ public sealed partial class MainViewModel
     private ServiceOrder? _editingOrder;
     private bool _isPickupMode;
     private int _guests = 1;
+    private bool _isVip;
     private string? _currentHallId;
 
     public System.Collections.ObjectModel.ObservableCollection<OrderLine> Cart { get; } = [];
     public bool IsPickupMode { get => _isPickupMode; set => Set(ref _isPickupMode, value); }
     public string? Table { get; set; }
     public string? SelectedTenant { get; set; }
-    public bool IsVip { get; set; }
+    public bool IsVip { get => _isVip; set => Set(ref _isVip, value); }
     /// <summary>At least one guest.</summary>
     public int Guests { get => _guests; set => Set(ref _guests, Math.Max(1, value)); }
     /// <summary>The flag only: neither the domain nor the order payloads carry a discount.</summary>

@@ -91,5 +91,12 @@ public class CartTests : StubTest
         Assert.True(order.IsVip);
         Assert.Equal(["active", "cancelled"], order.Lines.Select(line => line.Status));
         Assert.Equal(280000, order.TotalTiyn);
+
+        // A refused VIP change puts the box back.
+        lock (Venue.Gate) Venue.Orders[0] = Venue.Orders[0] with { Version = 99 };
+        var changed = new List<string?>();
+        viewModel.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        await viewModel.SetVipAsync(false);
+        Assert.Equal(2, changed.Count(name => name == nameof(viewModel.IsVip)));
     }
 }

@@ -22,7 +22,7 @@ public sealed partial class MainViewModel
     public bool IsVip { get => _isVip; set => Set(ref _isVip, value); }
     /// <summary>At least one guest.</summary>
     public int Guests { get => _guests; set => Set(ref _guests, Math.Max(1, value)); }
-    /// <summary>The flag only: neither the domain nor the order payloads carry a discount.</summary>
+    /// <summary>Sent with the order; the server takes its discount off the order's total.</summary>
     public bool IsDiscount { get; private set; }
     public string PickupName { get; set; } = "";
     public string PickupPhone { get; set; } = "";

@@ -26,6 +26,8 @@ public sealed partial class DemoVenue
     ];
     public List<ModifierGroup> ModifierGroups { get; } = [new("mg-syrup", "Сироп", false, 0, 1, ["p-latte"], [new("Ваниль", 20000), new("Карамель", 25000)])];
     public decimal DineInServiceChargePercent { get; set; } = 10;
+    /// <summary>Taken off the total of an order sent with the discount flag.</summary>
+    public decimal DiscountPercent { get; set; } = 10;
     public List<PosUser> PosUsers { get; } = [new("pu-1", "Айгерим Сапарова", "АС", "cashier", "1111"), new("pu-2", "Данияр Ахметов", "ДА", "waiter", "2222"), new("pu-3", "Марат Исаев", "МИ", "administrator", "3333")];
     public List<ServiceOrder> Orders { get; } = [];
     public List<GuestPreorder> GuestPreorders { get; } = [];

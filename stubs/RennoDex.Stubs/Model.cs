@@ -17,7 +17,7 @@ public sealed record OrderLine(string Id, string ProductId, string ProductName, 
 {
     public IReadOnlyList<string> Modifiers { get; init; } = Modifiers ?? [];
 }
-public sealed record ServiceOrder(string Id, string OperationId, string Number, string LocationId, string RegisterId, string ShiftId, string HallId, string TableId, string WaiterName, int Guests, string Status, string Comment, long TotalTiyn, int Version, IReadOnlyList<OrderLine> Lines, string OrderType = "", bool IsVip = false);
+public sealed record ServiceOrder(string Id, string OperationId, string Number, string LocationId, string RegisterId, string ShiftId, string HallId, string TableId, string WaiterName, int Guests, string Status, string Comment, long TotalTiyn, int Version, IReadOnlyList<OrderLine> Lines, string OrderType = "", bool IsVip = false, bool IsDiscount = false);
 public sealed record GuestPreorderLine(string ProductId, string ProductName, string Unit, int QuantityMilli, long UnitPriceTiyn, long LineTotalTiyn, IReadOnlyList<string> Modifiers, string Comment = "", int Course = 1);
 public sealed record GuestPreorder(string Id, string Number, string LocationId, string HallName, string TableName, string GuestName, string GuestPhone, int Guests, string Comment, string Status, long TotalTiyn, long SubmittedAt, long ExpiresAt, IReadOnlyList<GuestPreorderLine> Lines, string? ServiceOrderId = null, string RejectionReason = "");
 public sealed record GuestOrderAddition(string Id, string OrderId, string OrderNumber, string LocationId, string HallName, string TableName, string Status, long TotalTiyn, long SubmittedAt, IReadOnlyList<GuestPreorderLine> Lines, string RejectionReason = "");

@@ -27,11 +27,12 @@ public sealed partial class DemoVenue
             ? Stub.Error("order_version_conflict", 409) : null;
     }
 
-    /// <summary>Call under <see cref="Gate"/>. Stores the order (new or changed) with the next version and the total of its active lines,
-    /// and marks every table occupied or free by its active orders.</summary>
+    /// <summary>Call under <see cref="Gate"/>. Stores the order (new or changed) with the next version and the total of its active lines
+    /// (less <see cref="DiscountPercent"/> for an order with the discount), and marks every table occupied or free by its active orders.</summary>
     public ServiceOrder StoreOrder(ServiceOrder order)
     {
-        order = order with { Version = order.Version + 1, TotalTiyn = order.Lines.Where(l => l.Status == "active").Sum(l => l.QuantityMilli * l.UnitPriceTiyn / 1000) };
+        var total = order.Lines.Where(l => l.Status == "active").Sum(l => l.QuantityMilli * l.UnitPriceTiyn / 1000);
+        order = order with { Version = order.Version + 1, TotalTiyn = total - (order.IsDiscount ? (long)Math.Round(total * DiscountPercent / 100m, MidpointRounding.AwayFromZero) : 0) };
         var index = Orders.FindIndex(o => o.Id == order.Id);
         if (index < 0) Orders.Add(order);
         else Orders[index] = order;
@@ -66,7 +67,8 @@ public static class OrdersArea
     static IResult Append(DemoVenue venue, StubSession session, JsonElement body) => Save(venue, session, body, create: false);
 
     /// <summary>Adds the body's items (quantity in thousandths, the options' names in optionName, ", "-separated) as unsent lines to the
-    /// order clientOrderId, or creates that order as a draft when it is new and <paramref name="create"/> allows.</summary>
+    /// order clientOrderId, or creates that order as a draft when it is new and <paramref name="create"/> allows. The body's guests and
+    /// isVip replace the order's; isDiscount gives it the venue's discount, which it then keeps.</summary>
     static IResult Save(DemoVenue venue, StubSession session, JsonElement body, bool create)
     {
         var lines = new List<OrderLine>();
@@ -78,18 +80,20 @@ public static class OrdersArea
             lines.Add(line);
         }
         var id = KostKassaArea.Text(body, "clientOrderId");
+        var (guests, vip, discount) = (body.GetProperty("guests").GetInt32(), body.GetProperty("isVip").GetBoolean(), body.GetProperty("isDiscount").GetBoolean());
         if (!create || venue.Orders.Any(o => o.Id == id))
         {
             if (venue.FindOrder(body, "clientOrderId", out var order) is { } error) return error;
             if (!DemoVenue.IsEditable(order)) return Stub.Error("order_not_editable", 409);
-            return Results.Json(lines.Count == 0 ? order : venue.StoreOrder(order with { Lines = [.. order.Lines, .. lines] }));
+            var kept = order with { Guests = guests, IsVip = vip, IsDiscount = order.IsDiscount || discount };
+            return Results.Json(lines.Count == 0 && kept == order ? order : venue.StoreOrder(kept with { Lines = [.. order.Lines, .. lines] }));
         }
         var takeaway = KostKassaArea.Text(body, "orderType") == "takeaway";
         var table = venue.Tables.FirstOrDefault(t => t.Id == KostKassaArea.Text(body, "tableId"));
         if (!takeaway && table is null) return Stub.Error("table_not_found", 404);
         if (!takeaway && venue.TableOccupied(table!.Id)) return Stub.Error("table_occupied", 409);
         return Results.Json(venue.StoreOrder(new(id, id, venue.NextOrderNumber(), venue.Locations[0].Id, venue.Registers[0].Id, "", takeaway ? "" : table!.HallId,
-            takeaway ? "" : table!.Id, session.Account.Profile.DisplayName, 1, "draft", "", 0, 0, lines, takeaway ? "takeaway" : "dine_in")));
+            takeaway ? "" : table!.Id, session.Account.Profile.DisplayName, guests, "draft", "", 0, 0, lines, takeaway ? "takeaway" : "dine_in", vip, discount)));
     }
 
     /// <summary>Sends every unsent active line to the kitchen in full and marks the order submitted; an order with nothing to send

@@ -5,7 +5,7 @@ namespace RennoDex.Windows.Tests;
 
 public class CartTests : StubTest
 {
-    /// <summary>Signed in, with a latte with vanilla ×2 and a tea sent to the kitchen for table 1; the cart's lines and total as sent.</summary>
+    /// <summary>Signed in, with a latte with vanilla ×2 and a tea sent to the kitchen for table 1 and 4 guests; the cart's lines and total as sent.</summary>
     async Task<(MainViewModel ViewModel, (string, int, long, string)[] Lines, string Total)> SentOrderAsync()
     {
         var viewModel = await SignedInAsync();
@@ -20,6 +20,7 @@ public class CartTests : StubTest
         var lines = viewModel.Cart.Select(line => (line.ProductName, line.QuantityMilli, line.UnitPriceTiyn, string.Join(",", line.Modifiers))).ToArray();
         var total = viewModel.CartTotalText;
         viewModel.Table = "t-1";
+        viewModel.Guests = 4;
         await viewModel.SaveOrderAsync(true);
         return (viewModel, lines, total);
     }
@@ -41,7 +42,7 @@ public class CartTests : StubTest
         Assert.Equal(cart, order.Lines.Select(line => (line.ProductName, line.QuantityMilli, line.UnitPriceTiyn, string.Join(",", line.Modifiers))));
         Assert.Equal([("Латте", 2000, 140000L, "Ваниль"), ("Чай чёрный", 1000, 60000L, "")], cart);
         Assert.Equal(total, order.TotalText);
-        Assert.Equal(("submitted", "t-1"), (order.Status, order.TableId));
+        Assert.Equal(("submitted", "t-1", 4), (order.Status, order.TableId, order.Guests));
         Assert.All(order.Lines, line => Assert.Equal(line.QuantityMilli, line.SentQuantityMilli));
         Assert.Equal("occupied", viewModel.Tables.Single(table => table.Id == "t-1").Status);
     }
@@ -54,12 +55,16 @@ public class CartTests : StubTest
         viewModel.ChangeQuantity(viewModel.Cart[0], -1000);
         viewModel.ChangeQuantity(viewModel.Cart[1], 1000);
         viewModel.AddProduct(viewModel.Menu.Single(product => product.Id == "p-plov"), null);
+        viewModel.Guests = 3;
+        viewModel.IsVip = true;
+        viewModel.ToggleDiscount();
         await viewModel.SaveOrderAsync(true);
 
         Assert.Equal("Дозаказ отправлен на кухню", viewModel.Message);
         var order = Assert.Single(viewModel.Orders);
         Assert.Equal([("Латте", 2000), ("Чай чёрный", 1000), ("Чай чёрный", 1000), ("Плов", 1000)], order.Lines.Select(line => (line.ProductName, line.QuantityMilli)));
-        Assert.Equal(2 * 140000 + 2 * 60000 + 250000, order.TotalTiyn);
+        // The venue's discount is 10%.
+        Assert.Equal((3, true, (2 * 140000 + 2 * 60000 + 250000) * 9 / 10L), (order.Guests, order.IsVip, order.TotalTiyn));
     }
 
     [Fact]

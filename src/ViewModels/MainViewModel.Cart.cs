@@ -101,6 +101,7 @@ public sealed partial class MainViewModel
         IsVip = false;
         IsDiscount = false;
         Guests = 1;
+        PickupName = PickupPhone = PickupComment = RequestedPickupTime = CustomerSupportComment = "";
         OnPropertyChanged(string.Empty);
     }
 

@@ -68,7 +68,7 @@ public static class OrdersArea
 
     /// <summary>Adds the body's items (quantity in thousandths, the options' names in optionName, ", "-separated) as unsent lines to the
     /// order clientOrderId, or creates that order as a draft when it is new and <paramref name="create"/> allows. The body's guests and
-    /// isVip replace the order's; isDiscount gives it the venue's discount, which it then keeps.</summary>
+    /// isVip replace the order's; isDiscount gives it the venue's discount, which it then keeps; a new order keeps the pickup details.</summary>
     static IResult Save(DemoVenue venue, StubSession session, JsonElement body, bool create)
     {
         var lines = new List<OrderLine>();
@@ -93,7 +93,8 @@ public static class OrdersArea
         if (!takeaway && table is null) return Stub.Error("table_not_found", 404);
         if (!takeaway && venue.TableOccupied(table!.Id)) return Stub.Error("table_occupied", 409);
         return Results.Json(venue.StoreOrder(new(id, id, venue.NextOrderNumber(), venue.Locations[0].Id, venue.Registers[0].Id, "", takeaway ? "" : table!.HallId,
-            takeaway ? "" : table!.Id, session.Account.Profile.DisplayName, guests, "draft", "", 0, 0, lines, takeaway ? "takeaway" : "dine_in", vip, discount)));
+            takeaway ? "" : table!.Id, session.Account.Profile.DisplayName, guests, "draft", KostKassaArea.Text(body, "pickupComment"), 0, 0, lines, takeaway ? "takeaway" : "dine_in", vip, discount,
+            KostKassaArea.Text(body, "pickupName"), KostKassaArea.Text(body, "pickupPhone"), KostKassaArea.Text(body, "requestedPickupTime"), KostKassaArea.Text(body, "customerSupportComment"))));
     }
 
     /// <summary>Sends every unsent active line to the kitchen in full and marks the order submitted; an order with nothing to send

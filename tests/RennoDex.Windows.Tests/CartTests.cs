@@ -104,4 +104,21 @@ public class CartTests : StubTest
         await viewModel.SetVipAsync(false);
         Assert.Equal(2, changed.Count(name => name == nameof(viewModel.IsVip)));
     }
+
+    [Fact]
+    public async Task APickupOrderSentOfflineKeepsItsCommentAndTheNextSaleStartsEmpty()
+    {
+        using var viewModel = await SignedInAsync();
+        viewModel.AddProduct(viewModel.Menu.Single(product => product.Id == "p-tea"), null);
+        viewModel.IsPickupMode = true;
+        viewModel.PickupName = "Аружан";
+        viewModel.PickupComment = "Без сахара";
+        await Server.StopAsync();
+        await viewModel.SaveOrderAsync(true);
+        Assert.Equal(("", ""), (viewModel.PickupName, viewModel.PickupComment));
+
+        await Server.RestartAsync();
+        await viewModel.SyncQueueAsync();
+        Assert.Equal("Без сахара", Assert.Single(viewModel.Orders).Comment);
+    }
 }

@@ -134,6 +134,14 @@ public sealed partial class MainViewModel
         var additions = added.Select(line => (line.ProductId, line.ProductName, Guid.Empty, string.Join(", ", line.Modifiers), "", "", line.Unit, "", "", 0,
             line.Comment, line.UnitPriceTiyn / 100m, line.QuantityMilli, true, Array.Empty<ServiceLine>())).ToArray();
         var orderId = _editingOrder?.Id ?? Guid.NewGuid().ToString();
-        await RunAsync(() => SubmitCartAfterCustomerAsync(submit, orderId, appendMode, additions, added, PickupName, PickupPhone, PickupComment, RequestedPickupTime, CustomerSupportComment));
+        await RunAsync(() => SubmitCartAfterCustomerAsync(submit, orderId, appendMode, additions, UnsentLines(Cart), PickupName, PickupPhone, PickupComment, RequestedPickupTime, CustomerSupportComment));
     }
+
+    /// <summary>Each active line's quantity not yet sent to the kitchen (QuantityMilli − SentQuantityMilli): the lines of a kitchen ticket.</summary>
+    private static OrderLine[] UnsentLines(IEnumerable<OrderLine> lines) => lines.Where(line => line.Status == "active" && line.QuantityMilli > line.SentQuantityMilli)
+        .Select(line => new OrderLine
+        {
+            Id = line.Id, ProductId = line.ProductId, ProductName = line.ProductName, Unit = line.Unit, UnitPriceTiyn = line.UnitPriceTiyn, Comment = line.Comment,
+            Course = line.Course, Modifiers = line.Modifiers, QuantityMilli = line.QuantityMilli - line.SentQuantityMilli
+        }).ToArray();
 }

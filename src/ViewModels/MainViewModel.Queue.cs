@@ -35,15 +35,21 @@ public sealed partial class MainViewModel
     {
         var pending = await _store.PendingAsync(_lifetime.Token);
         int sent = 0, refused = 0;
+        var tickets = new List<ServiceOrder>();
         for (var index = 0; index < pending.Count; index++)
         {
             try
             {
                 using var document = JsonDocument.Parse(pending[index].Json);
+                // A kitchen step's ticket lists what its order has not yet sent, so the order is loaded again just before it.
+                var kitchenOrderId = document.RootElement.GetProperty("action").GetString() is "confirm_order" or "transition_order" ? document.RootElement.GetProperty("orderId").GetString() : null;
+                if (kitchenOrderId is not null) await QuietAsync(RefreshCoreAsync);
+                var kitchenOrder = Orders.FirstOrDefault(order => order.Id == kitchenOrderId);
                 await _api.MobileActionAsync(document.RootElement.Clone(), _lifetime.Token);
                 IsOffline = false;
                 await _store.CompleteAsync(pending[index].Id, _lifetime.Token);
                 sent++;
+                if (kitchenOrder is not null) tickets.Add(kitchenOrder);
             }
             catch (ApiException exception)
             {
@@ -63,6 +69,10 @@ public sealed partial class MainViewModel
         if (sent > 0) await RefreshCoreAsync();
         if (refused > 0) Show($"Сервер отклонил операций из очереди: {refused}; проверьте их на странице «Очередь»", true);
         else if (sent > 0) Show($"Отправлено операций из очереди: {sent}");
+        // Printed last, as after an order sent online, so a ticket that fails is the message shown.
+        if (_settings.AutoPrintKitchenTicket && !_settings.PrintAgentEnabled)
+            foreach (var order in tickets)
+                TryPrintKitchen(order with { Lines = UnsentLines(order.Lines) }, order.Lines.Any(line => line.SentQuantityMilli > 0) ? "added" : "submitted");
     }
 
     /// <summary>

@@ -106,7 +106,7 @@ public class CartTests : StubTest
     }
 
     [Fact]
-    public async Task APickupOrderSentOfflineKeepsItsCommentAndTheNextSaleStartsEmpty()
+    public async Task APickupOrderSentOfflineGetsItsTicketWhenTheQueueSendsItAndTheNextSaleStartsEmpty()
     {
         using var viewModel = await SignedInAsync();
         viewModel.AddProduct(viewModel.Menu.Single(product => product.Id == "p-tea"), null);
@@ -120,5 +120,7 @@ public class CartTests : StubTest
         await Server.RestartAsync();
         await viewModel.SyncQueueAsync();
         Assert.Equal("Без сахара", Assert.Single(viewModel.Orders).Comment);
+        // No printer here: the ticket's attempt shows as its failure.
+        Assert.StartsWith("Заказ отправлен на кухню, но кухонный талон не напечатан", viewModel.Message);
     }
 }

@@ -12,16 +12,17 @@ public sealed partial class MainViewModel
     private ServiceOrder? _editingOrder;
     private bool _isPickupMode;
     private int _guests = 1;
+    private bool _isVip;
     private string? _currentHallId;
 
     public System.Collections.ObjectModel.ObservableCollection<OrderLine> Cart { get; } = [];
     public bool IsPickupMode { get => _isPickupMode; set => Set(ref _isPickupMode, value); }
     public string? Table { get; set; }
     public string? SelectedTenant { get; set; }
-    public bool IsVip { get; set; }
+    public bool IsVip { get => _isVip; set => Set(ref _isVip, value); }
     /// <summary>At least one guest.</summary>
     public int Guests { get => _guests; set => Set(ref _guests, Math.Max(1, value)); }
-    /// <summary>The flag only: neither the domain nor the order payloads carry a discount.</summary>
+    /// <summary>Sent with the order; the server takes its discount off the order's total.</summary>
     public bool IsDiscount { get; private set; }
     public string PickupName { get; set; } = "";
     public string PickupPhone { get; set; } = "";
@@ -100,6 +101,7 @@ public sealed partial class MainViewModel
         IsVip = false;
         IsDiscount = false;
         Guests = 1;
+        PickupName = PickupPhone = PickupComment = RequestedPickupTime = CustomerSupportComment = "";
         OnPropertyChanged(string.Empty);
     }
 
@@ -132,6 +134,14 @@ public sealed partial class MainViewModel
         var additions = added.Select(line => (line.ProductId, line.ProductName, Guid.Empty, string.Join(", ", line.Modifiers), "", "", line.Unit, "", "", 0,
             line.Comment, line.UnitPriceTiyn / 100m, line.QuantityMilli, true, Array.Empty<ServiceLine>())).ToArray();
         var orderId = _editingOrder?.Id ?? Guid.NewGuid().ToString();
-        await RunAsync(() => SubmitCartAfterCustomerAsync(submit, orderId, appendMode, additions, added, PickupName, PickupPhone, PickupComment, RequestedPickupTime, CustomerSupportComment));
+        await RunAsync(() => SubmitCartAfterCustomerAsync(submit, orderId, appendMode, additions, UnsentLines(Cart), PickupName, PickupPhone, PickupComment, RequestedPickupTime, CustomerSupportComment));
     }
+
+    /// <summary>Each active line's quantity not yet sent to the kitchen (QuantityMilli − SentQuantityMilli): the lines of a kitchen ticket.</summary>
+    private static OrderLine[] UnsentLines(IEnumerable<OrderLine> lines) => lines.Where(line => line.Status == "active" && line.QuantityMilli > line.SentQuantityMilli)
+        .Select(line => new OrderLine
+        {
+            Id = line.Id, ProductId = line.ProductId, ProductName = line.ProductName, Unit = line.Unit, UnitPriceTiyn = line.UnitPriceTiyn, Comment = line.Comment,
+            Course = line.Course, Modifiers = line.Modifiers, QuantityMilli = line.QuantityMilli - line.SentQuantityMilli
+        }).ToArray();
 }

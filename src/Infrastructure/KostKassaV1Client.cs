@@ -68,7 +68,8 @@ public sealed partial class KostKassaV1Client : IDisposable
         // reconciliation depend on it.
         if (!Guid.TryParse(externalId, out _)) throw new ArgumentException("Для Кост Касса требуется стабильный GUID операции");
         if (lines.Count == 0 || totalTiyn <= 0) throw new ArgumentException("Нельзя фискализировать пустой чек");
-        var fiscalLines = AggregateReceiptLines(lines);
+        var mergedInto = new List<int>();
+        var fiscalLines = AggregateReceiptLines(lines, mergedInto);
         var items = fiscalLines.Select(BuildPosition).ToArray();
         var request = new
         {
@@ -84,7 +85,7 @@ public sealed partial class KostKassaV1Client : IDisposable
         try
         {
             confirmation = Normalize(await PostAsync("createReceipt", request, cancellationToken), externalId, totalTiyn, fiscalLines);
-            if (IsFiscalStatus(confirmation.Status)) return confirmation;
+            if (IsFiscalStatus(confirmation.Status)) return OwnLineMappings(confirmation, lines, fiscalLines, mergedInto);
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
@@ -93,8 +94,22 @@ public sealed partial class KostKassaV1Client : IDisposable
 
         // Reached on a transport failure or a non-fiscal answer; createReceipt is keyed by
         // externalId, so the outcome can be checked by that id instead of being assumed failed.
-        return await ReconcileReceiptAsync(request, externalId, totalTiyn, fiscalLines, confirmation, uncertainError, cancellationToken);
+        return OwnLineMappings(await ReconcileReceiptAsync(request, externalId, totalTiyn, fiscalLines, confirmation, uncertainError, cancellationToken), lines, fiscalLines, mergedInto);
     }
+
+    /// <summary>
+    /// Mappings over the receipt's merged lines handed on by the order's own lines: each takes the
+    /// posting part of the receipt line it was merged into, with its share of that line's fiscal quantity.
+    /// </summary>
+    private static KostFiscalConfirmation OwnLineMappings(KostFiscalConfirmation confirmation, IReadOnlyCollection<OrderLine> lines, OrderLine[] fiscalLines, List<int> mergedInto) =>
+        confirmation.LineMappings is not { Count: > 0 } mappings ? confirmation : confirmation with
+        {
+            LineMappings = lines.Select((line, i) => mappings[mergedInto[i]] with
+            {
+                LineIndex = i,
+                FiscalQuantityMilli = (long)decimal.Round((decimal)mappings[mergedInto[i]].FiscalQuantityMilli * line.QuantityMilli / fiscalLines[mergedInto[i]].QuantityMilli, MidpointRounding.AwayFromZero)
+            }).ToArray()
+        };
 
     /// <summary>
     /// Looks the receipt up by externalId. A fiscalized receipt is returned; an outcome still
@@ -127,7 +142,8 @@ public sealed partial class KostKassaV1Client : IDisposable
         throw new KostKassaException("Кост Касса не присвоила чеку фискальный признак");
     }
 
-    public static OrderLine[] AggregateReceiptLines(IEnumerable<OrderLine> source)
+    /// <summary>mergedInto, when given, gets for each source line the index of the result line it went into.</summary>
+    public static OrderLine[] AggregateReceiptLines(IEnumerable<OrderLine> source, List<int>? mergedInto = null)
     {
         var result = new List<OrderLine>();
         foreach (var line in source)
@@ -151,8 +167,14 @@ public sealed partial class KostKassaV1Client : IDisposable
                     // which contradicts the authoritative Kost Kassa fiscal quantity invariant.
                     result.Add(CloneFiscalLine(line));
                 }
-                else match.QuantityMilli = qty;
+                else
+                {
+                    match.QuantityMilli = qty;
+                    mergedInto?.Add(result.IndexOf(match));
+                    continue;
+                }
             }
+            mergedInto?.Add(result.Count - 1);
         }
         return result.ToArray();
     }
@@ -201,7 +223,8 @@ public sealed partial class KostKassaV1Client : IDisposable
                 if (fiscalQuantity <= 0) throw new KostKassaException($"Некорректное количество возврата «{line.ProductName}»");
                 return new KostFiscalReturnItem(line.Index, line.PostingPartId.Value, fiscalQuantity);
             }).ToArray();
-            partialItems = returnedItems.Select(item => new { posting_id = item.PostingPartId, qty = item.Count }).ToArray();
+            // Lines merged into one receipt line share its posting part, which is returned once with their quantities added.
+            partialItems = returnedItems.GroupBy(item => item.PostingPartId).Select(part => new { posting_id = part.Key, qty = part.Sum(item => item.Count) }).ToArray();
         }
         var receiptAmount = receipt.Lines.Sum(line => line.AmountTiyn);
         // Rescales line amounts to the charged total so order-level discounts carry into the

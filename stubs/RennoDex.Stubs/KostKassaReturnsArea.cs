@@ -21,6 +21,7 @@ public sealed class KostKassaReturnsArea : IHttpsStubArea
             var items = body.TryGetProperty("items", out var value) ? value.EnumerateArray().ToList() : [];
             if (items.Any(item => !receipt.PostingParts.Contains(item.GetProperty("posting_id").GetInt64()) || item.GetProperty("qty").GetDecimal() <= 0))
                 return Errors(400, "Позиция возврата не найдена в исходном чеке");
+            if (items.DistinctBy(item => item.GetProperty("posting_id").GetInt64()).Count() < items.Count) return Errors(400, "Позиция возврата повторяется");
             if (items.Count == 0) venue.KostKassaReturnedReceipts.Add(receipt.ReceiptId);
             return Result(new { return_receipt = new { receipt_id = venue.NextKostKassaId(), fiscal_sign = Random.Shared.NextInt64(1_000_000_000, 9_999_999_999).ToString() } });
         });

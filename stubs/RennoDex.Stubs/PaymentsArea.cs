@@ -40,7 +40,7 @@ public static class PaymentsArea
                 return Stub.Error("fiscal_confirmation_invalid");
         }
 
-        // Each sale line takes the posting part Kost Kassa gave the receipt line at its index.
+        // Each sale line takes the posting part of the fiscal line mapping with its index.
         var mappings = fiscal.ValueKind == JsonValueKind.Object ? fiscal.GetProperty("lineMappings").EnumerateArray().ToList() : [];
         var lines = order.Lines.Where(line => line.Status == "active").Select((line, i) =>
         {

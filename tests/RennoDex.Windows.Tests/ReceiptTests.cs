@@ -10,7 +10,7 @@ public class ReceiptTests : StubTest
     async Task<MainViewModel> PaidAsync()
     {
         lock (Venue.Gate) Venue.Orders.Add(new StubOrder("o-1", "o-1", "1", "loc-1", "reg-1", "shift-1", "hall-1", "t-1", "Айгерим", 2, "ready", "", 441000, 1,
-            [new("l-1", "p-latte", "Латте", "шт", 2000, 120000, Modifiers: []), new("l-2", "p-plov", "Плов", "порц", 1000, 250000, Modifiers: [])], "dine_in"));
+            [new("l-1", "p-latte", "Латте", "шт", 2000, 120000, Modifiers: []), new("l-2", "p-plov", "Плов", "порц", 1000, 250000, Modifiers: []), new("l-3", "p-latte", "Латте", "шт", 1000, 120000, Modifiers: [])], "dine_in"));
         var viewModel = await SignedInAsync();
         viewModel.OpenOrderDocument(viewModel.Orders.Single());
         viewModel.EditSelectedOrder();
@@ -33,10 +33,11 @@ public class ReceiptTests : StubTest
         viewModel.RefundLines[0].Quantity = 1;
         await viewModel.RefundSelectedAsync();
         Assert.Equal(("Возврат проведён", "partially_refunded", true), (viewModel.Message, viewModel.SelectedReceipt!.Status, viewModel.SelectedReceipt.CanRefund));
-        Assert.Equal([1000, 1000], viewModel.RefundLines.Select(line => line.Line.RemainingMilli));
+        Assert.Equal([1000, 1000, 1000], viewModel.RefundLines.Select(line => line.Line.RemainingMilli));
         Assert.Empty(Venue.KostKassaReturnedReceipts);
 
-        // The rest goes back by its posting parts too: after a partial refund the receipt is never returned whole.
+        // The rest goes back by its posting parts too: after a partial refund the receipt is never returned whole,
+        // and the two lattes, one line on the fiscal receipt, return its posting part once.
         await viewModel.RefundSelectedAsync();
         Assert.Equal(("refunded", false, 0, 0), (viewModel.SelectedReceipt.Status, viewModel.SelectedReceipt.CanRefund, viewModel.RefundLines.Count, Venue.KostKassaReturnedReceipts.Count));
         Assert.Empty(await new LocalStore().PendingFiscalReturnsAsync());
@@ -57,6 +58,7 @@ public class ReceiptTests : StubTest
         var sale = viewModel.RecentSales.Single();
         Assert.Equal(("Продажа фискализирована", "fiscalized", receipt.FiscalSign, "fiscalized"),
             (viewModel.Message, sale.FiscalStatus, sale.Fiscal?.FiscalSign, viewModel.FiscalOperations.Single().Status));
-        Assert.Equal(receipt.PostingParts.Cast<long?>(), sale.Lines.Select(line => line.PostingPartId));
+        // The lattes, merged into the receipt's first line, both take its posting part.
+        Assert.Equal(new long?[] { receipt.PostingParts[0], receipt.PostingParts[1], receipt.PostingParts[0] }, sale.Lines.Select(line => line.PostingPartId));
     }
 }

@@ -28,8 +28,8 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// The pending return is saved before any outside call; then Kost Kassa, a Kaspi Smart POS
-    /// payment's terminal and the server.
+    /// The pending return is saved before any outside call; then Kost Kassa, the Kaspi Smart POS
+    /// terminal of a sale paid on it (card or QR) and the server.
     /// </summary>
     public async Task RefundSelectedAsync()
     {
@@ -54,7 +54,7 @@ public sealed partial class MainViewModel
                     fiscal = await kassa.ReturnReceiptAsync(operationId, receipt, selected, _lifetime.Token);
                 }
                 // The amount is Kost Kassa's, else the lines' share of the total.
-                if (receipt.PaymentMethod == "kaspi_pos" && receipt.TerminalPayment is { } payment)
+                if (receipt.TerminalPayment is { } payment)
                 {
                     var (client, credentials, device) = await OpenKaspiSessionAsync();
                     using (client)

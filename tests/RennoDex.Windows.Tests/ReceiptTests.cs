@@ -60,5 +60,12 @@ public class ReceiptTests : StubTest
             (viewModel.Message, sale.FiscalStatus, sale.Fiscal?.FiscalSign, viewModel.FiscalOperations.Single().Status));
         // The lattes, merged into the receipt's first line, both take its posting part.
         Assert.Equal(new long?[] { receipt.PostingParts[0], receipt.PostingParts[1], receipt.PostingParts[0] }, sale.Lines.Select(line => line.PostingPartId));
+
+        // A QR payment taken on the terminal goes back through it (none is set up here).
+        lock (Venue.Gate) Venue.Sales[0] = Venue.Sales[0] with { PaymentMethod = "kaspi_qr", TerminalPayment = new { actualMethod = "qr" } };
+        await viewModel.RefreshAsync();
+        viewModel.OpenReceipt(viewModel.RecentSales.Single());
+        await viewModel.RefundSelectedAsync();
+        Assert.Equal("Укажите IP-адрес или DNS-имя Kaspi Smart POS", viewModel.Message);
     }
 }

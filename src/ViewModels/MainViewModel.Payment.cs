@@ -100,22 +100,36 @@ public sealed partial class MainViewModel
                     lines.Sum(line => line.LineTotalTiyn), lines, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), CashTenderedTiyn: tendered);
             await _store.SavePendingFiscalAsync(sale, _lifetime.Token);
             SaleReceipt? receipt;
-            if (sale.PaymentMethod == "kaspi_pos")
+            try
             {
-                var processId = await PayOnKaspiPosAsync(sale);
-                if (processId is null) return;
-                receipt = _bootstrap?.RecentSales?.FirstOrDefault(item => item.TerminalPayment?.ProcessId == processId);
+                if (sale.PaymentMethod == "kaspi_pos")
+                {
+                    var processId = await ReachAsync("Kaspi Smart POS недоступен", () => PayOnKaspiPosAsync(sale));
+                    if (processId is null) return;
+                    receipt = _bootstrap?.RecentSales?.FirstOrDefault(item => item.TerminalPayment?.ProcessId == processId);
+                }
+                else
+                {
+                    var saleId = await ReportSaleAsync(sale, TimeSpan.Zero);
+                    await RefreshCoreAsync();
+                    receipt = _bootstrap?.RecentSales?.FirstOrDefault(item => item.Id == saleId);
+                }
             }
-            else
+            finally
             {
-                var saleId = await ReportSaleAsync(sale, TimeSpan.Zero);
-                await RefreshCoreAsync();
-                receipt = _bootstrap?.RecentSales?.FirstOrDefault(item => item.Id == saleId);
+                // A sale left pending for maintenance or reconciliation is paid: the panel closes as
+                // for a completed one, so the order is never charged or fiscalized twice from it.
+                if ((await _store.PendingFiscalAsync(_lifetime.Token)).Any(item => item.Id == sale.Id))
+                {
+                    ClearCart();
+                    ClosePayment();
+                }
             }
             ClearCart();
             ClosePayment();
-            if (receipt is not null && _settings.ReceiptPrinter is not null && !_settings.PrintAgentEnabled)
-                PrintReceipt(receipt, false);
+            // A receipt that failed to print keeps its message; the sale still stands.
+            if (receipt is not null && _settings.ReceiptPrinter is not null && !_settings.PrintAgentEnabled && !PrintReceipt(receipt, false))
+                return;
             Show(tendered > _paymentTotalTiyn ? $"Оплата проведена. Сдача {Money(tendered - _paymentTotalTiyn)}" : "Оплата проведена");
         });
     }

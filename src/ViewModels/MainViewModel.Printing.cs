@@ -32,7 +32,8 @@ public sealed partial class MainViewModel
         TryPrint(LocalJob(_settings, true, "Заказ " + order.Number, DocumentPayload(order.Id, order.Number, eventType, order) with { Lines = lines }), "Заказ отправлен на кухню, но кухонный талон не напечатан");
     }
 
-    public void PrintReceipt(SaleReceipt receipt, bool copy)
+    /// <summary>False when the receipt was not printed; its reason is shown.</summary>
+    public bool PrintReceipt(SaleReceipt receipt, bool copy)
     {
         var subtotal = receipt.Lines.Sum(line => line.AmountTiyn);
         // The sale keeps only its total: what it adds to the lines is the service charge, what it
@@ -46,8 +47,9 @@ public sealed partial class MainViewModel
             ServiceChargePercent: serviceCharge > 0 && subtotal > 0 ? Math.Round(serviceCharge * 100m / subtotal, 2) : 0m, ServiceChargeTiyn: serviceCharge,
             CashTenderedTiyn: receipt.CashTenderedTiyn, CashChangeTiyn: receipt.CashChangeTiyn);
         var payload = DocumentPayload(receipt.Id, receipt.ReceiptNumber, copy ? "copy" : "receipt") with { Receipt = document };
-        if (TryPrint(LocalJob(_settings, false, "Чек " + receipt.ReceiptNumber, payload), "Чек не напечатан"))
-            Show(copy ? "Копия чека отправлена на принтер" : "Чек отправлен на принтер");
+        if (!TryPrint(LocalJob(_settings, false, "Чек " + receipt.ReceiptNumber, payload), "Чек не напечатан")) return false;
+        Show(copy ? "Копия чека отправлена на принтер" : "Чек отправлен на принтер");
+        return true;
     }
 
     public Task PrintGuestOrderAsync(ServiceOrder order) => PrintOrderForGuestAsync(order, "guest_order", "Заказ гостя");

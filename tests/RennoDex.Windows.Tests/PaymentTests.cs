@@ -37,6 +37,9 @@ public class PaymentTests : StubTest
     {
         using var viewModel = await PayingAsync();
         Assert.Equal((Money(490000), Money(49000), Money(44100), Money(Total)), (viewModel.PaymentSubtotalText, viewModel.PaymentDiscountText, viewModel.PaymentServiceChargeText, viewModel.PaymentTotalText));
+        // A receipt printer that cannot print here.
+        viewModel.ReceiptPrinterName = "POS-80";
+        await viewModel.SavePrinterSettingsAsync();
         viewModel.CashTendered = "4850";
         await viewModel.PayOrderAsync("cash");
         Assert.Equal(("Получено меньше суммы к оплате", 0), (viewModel.Message, Venue.KostKassaReceipts.Count));
@@ -44,6 +47,7 @@ public class PaymentTests : StubTest
         viewModel.CashTendered = "5000";
         Assert.Equal(Money(14900), viewModel.CashChangeText);
         await viewModel.PayOrderAsync("cash");
+        Assert.StartsWith("Чек не напечатан: ", viewModel.Message);
         var receipt = Venue.KostKassaReceipts.Values.Single();
         var sale = (await new LocalStore().LoadBootstrapAsync())!.RecentSales!.Single();
         Assert.Equal((Total, 500000L, 14900L, receipt.FiscalSign), (sale.TotalTiyn, sale.CashTenderedTiyn, sale.CashChangeTiyn, sale.Fiscal?.FiscalSign));
@@ -69,7 +73,7 @@ public class PaymentTests : StubTest
         using var viewModel = await PayingAsync();
         lock (Venue.Gate) Venue.Orders[0] = Venue.Orders[0] with { Status = "cancelled" };
         await viewModel.PayOrderAsync("kaspi_qr");
-        Assert.Equal("Заказ уже нельзя оплатить", viewModel.Message);
+        Assert.Equal(("Заказ уже нельзя оплатить", false), (viewModel.Message, viewModel.IsPaymentOpen));
         Assert.NotNull((await new LocalStore().PendingFiscalAsync()).Single().FiscalConfirmation);
 
         lock (Venue.Gate) Venue.Orders[0] = Venue.Orders[0] with { Status = "ready" };
@@ -110,6 +114,13 @@ public class PaymentTests : StubTest
         var credentials = await client.RegisterAsync(settings.CashDeskName);
         await store.SaveKaspiCredentialsAsync(credentials);
         using var viewModel = await PayingAsync();
+        // An unreachable terminal is the terminal's failure, not the server's.
+        viewModel.KaspiPort = 1;
+        await viewModel.SaveKaspiSettingsAsync();
+        await viewModel.PayOrderAsync("kaspi_pos");
+        Assert.Equal((true, false), (viewModel.Message.StartsWith("Kaspi Smart POS недоступен"), viewModel.IsOffline));
+        viewModel.KaspiPort = Server.HttpsPort;
+        await viewModel.SaveKaspiSettingsAsync();
         await viewModel.PayOrderAsync("kaspi_pos");
         Assert.Equal(("Оплата проведена", "KSP-0001"), (viewModel.Message, ((JsonElement)Venue.Sales.Single().TerminalPayment!).GetProperty("terminalId").GetString()));
 

@@ -1,4 +1,4 @@
-// Stands in for the RennoDex API's order payment (mobile action pay_order): checks the amount and the fiscal data, records the sale and marks the order paid.
+// Stands in for the RennoDex API's order payment (mobile action pay_order): checks the amount and the fiscal data, records the sale, queues its receipt for a print agent and marks the order paid.
 using System.Text.Json;
 using RennoDex.Stubs.Model;
 using static RennoDex.Stubs.KostKassaArea;
@@ -59,6 +59,7 @@ public static class PaymentsArea
                 : null,
             tendered, Math.Max(0, tendered - total));
         venue.Sales.Add(sale);
+        venue.QueueReceiptJob(order, sale, percent);
         if (fiscal.ValueKind != JsonValueKind.Object) venue.FiscalOperations.Add(new FiscalOperation(operationId, "sale", sale.Id, method, "failed", ErrorCode: "fiscal_receipt_missing"));
         venue.SaleOperations[operationId] = sale.Id;
         venue.Orders[index] = order with { Status = "paid", Version = order.Version + 1 };

@@ -1,4 +1,4 @@
-// Stands in for the RennoDex API's print agent: registering a workstation as its location's agent (POST printing), the kitchen tickets queued for it, and its job feed (print-agent/poll, print-agent/complete).
+// Stands in for the RennoDex API's print agent: registering a workstation as its location's agent (POST printing), the kitchen tickets and sale receipts queued for it, and its job feed (print-agent/poll, print-agent/complete).
 using System.Security.Cryptography;
 using System.Text.Json;
 using RennoDex.Stubs.Model;
@@ -8,7 +8,7 @@ namespace RennoDex.Stubs;
 public sealed record PrintAgent(string Id, string LocationId, string Name, string Token);
 public sealed record PrintPrinter(string Id, string Name, string QueueName, int PaperWidthMm, int Copies);
 public sealed record PrintLine(string Id, string ProductId, string ProductName, long QuantityMilli, IReadOnlyList<string> Modifiers, string Comment, int Course, string Workshop, string Unit, long UnitPriceTiyn, long LineTotalTiyn);
-public sealed record PrintPayload(string OrderId, string Number, string TableId, string TableName, string WaiterName, int Guests, string Comment, string Workshop, string EventType, string Reason, long CreatedAt, IReadOnlyList<PrintLine> Lines, string OrderType);
+public sealed record PrintPayload(string OrderId, string Number, string TableId, string TableName, string WaiterName, int Guests, string Comment, string Workshop, string EventType, string Reason, long CreatedAt, IReadOnlyList<PrintLine> Lines, string OrderType, object? Receipt = null);
 /// <summary>Status: pending, leased (to the agent holding LeaseToken), printed or failed.</summary>
 public sealed record PrintJob(string Id, string LocationId, string LeaseToken, string Title, string EventType, int Attempt, PrintPayload Payload, PrintPrinter Printer, string Status = "pending", string Error = "");
 
@@ -16,6 +16,7 @@ public sealed partial class DemoVenue
 {
     public List<PrintAgent> PrintAgents { get; } = [];
     public PrintPrinter KitchenPrinter { get; set; } = new("pr-kitchen", "Кухня", "Kitchen", 80, 1);
+    public PrintPrinter ReceiptPrinter { get; set; } = new("pr-receipt", "Чеки", "Receipt", 80, 1);
     public List<PrintJob> PrintJobs { get; } = [];
 
     /// <summary>Call under <see cref="Gate"/> once an order, or its added or cancelled lines, goes to the kitchen: while a print agent
@@ -27,6 +28,24 @@ public sealed partial class DemoVenue
         var payload = new PrintPayload(order.Id, order.Number, order.TableId, Tables.FirstOrDefault(table => table.Id == order.TableId)?.Name ?? "", order.WaiterName, order.Guests, order.Comment, "",
             eventType, reason, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), lines, order.OrderType);
         PrintJobs.Add(new(Guid.NewGuid().ToString(), order.LocationId, "", "Заказ " + order.Number, eventType, 0, payload, KitchenPrinter));
+    }
+
+    /// <summary>Call under <see cref="Gate"/> once an order's sale is recorded: while a print agent serves its location, the sale's receipt
+    /// (the lines, the order's discount and service charge) is queued on the receipt printer.</summary>
+    public void QueueReceiptJob(ServiceOrder order, SaleReceipt sale, decimal serviceChargePercent)
+    {
+        if (!PrintAgents.Any(agent => agent.LocationId == sale.LocationId)) return;
+        var subtotal = sale.Lines.Sum(line => line.AmountTiyn);
+        var receipt = new
+        {
+            SaleId = sale.Id, sale.ReceiptNumber, OrganizationName = Locations.FirstOrDefault(location => location.Id == sale.LocationId)?.Name ?? "", sale.Cashier, sale.CompletedAt,
+            sale.PaymentMethod, SubtotalTiyn = subtotal, DiscountTiyn = Math.Max(0, subtotal - order.TotalTiyn), sale.TotalTiyn, sale.FiscalStatus, Fiscal = sale.Fiscal ?? new(),
+            Lines = sale.Lines.Select(line => new { line.ProductName, line.Unit, line.QuantityMilli, line.UnitPriceTiyn, LineTotalTiyn = line.AmountTiyn, line.ProductId }),
+            order.OrderType, ServiceChargePercent = serviceChargePercent, ServiceChargeTiyn = sale.TotalTiyn - order.TotalTiyn, sale.CashTenderedTiyn, sale.CashChangeTiyn, order.IsVip
+        };
+        var payload = new PrintPayload(order.Id, order.Number, order.TableId, Tables.FirstOrDefault(table => table.Id == order.TableId)?.Name ?? "", order.WaiterName, order.Guests, order.Comment, "",
+            "receipt", "", sale.CompletedAt, [], order.OrderType, receipt);
+        PrintJobs.Add(new(Guid.NewGuid().ToString(), sale.LocationId, "", "Чек " + sale.ReceiptNumber, "receipt", 0, payload, ReceiptPrinter));
     }
 }
 

@@ -37,9 +37,10 @@ public class PaymentTests : StubTest
     {
         using var viewModel = await PayingAsync();
         Assert.Equal((Money(490000), Money(49000), Money(44100), Money(Total)), (viewModel.PaymentSubtotalText, viewModel.PaymentDiscountText, viewModel.PaymentServiceChargeText, viewModel.PaymentTotalText));
-        // A receipt printer that cannot print here.
+        // A receipt printer that cannot print here, and a print agent registered for the venue.
         viewModel.ReceiptPrinterName = "POS-80";
         await viewModel.SavePrinterSettingsAsync();
+        lock (Venue.Gate) Venue.PrintAgents.Add(new("a-1", "loc-1", "Агент", "agent-token"));
         viewModel.CashTendered = "4850";
         await viewModel.PayOrderAsync("cash");
         Assert.Equal(("Получено меньше суммы к оплате", 0), (viewModel.Message, Venue.KostKassaReceipts.Count));
@@ -54,6 +55,8 @@ public class PaymentTests : StubTest
         Assert.Equal(receipt.PostingParts.Take(2).Cast<long?>(), sale.Lines.Select(line => line.PostingPartId));
         Assert.Equal([2000L, 1000L], sale.Lines.Select(line => line.FiscalQuantityMilli));
         Assert.Equal("paid", viewModel.Orders.Single().Status);
+        using var agent = new PrintAgentClient(Server.ApiBaseUrl, "agent-token");
+        Assert.Contains("Продажа, чек № " + sale.ReceiptNumber, PrintDocuments.Lines((await agent.PollAsync(["Receipt"], default)).Single()));
     }
 
     [Fact]

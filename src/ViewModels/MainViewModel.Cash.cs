@@ -49,6 +49,12 @@ public sealed partial class MainViewModel
             Show("Укажите сумму больше нуля", true);
             return;
         }
+        // Kost Kassa's cashbox is not moved while the page shows no open shift: the server would refuse the event.
+        if (!ShiftStatus.StartsWith("Смена открыта"))
+        {
+            Show("На этой кассе нет открытой смены", true);
+            return;
+        }
         if (await RunAsync(async () =>
             {
                 using (var kassa = await KostKassaClientAsync())

@@ -11,6 +11,9 @@ public class CashTests : StubTest
     public async Task ShiftWithCashInAndACashSaleIsReportedClosedAndOpensOnlyOnce()
     {
         using var viewModel = await SignedInAsync();
+        // Before the shift opens the cashbox does not move.
+        viewModel.CashAmount = "500";
+        await viewModel.CashEventAsync("cash_in");
         await viewModel.OpenShiftAsync();
         Assert.StartsWith("Смена открыта", viewModel.ShiftStatus);
 

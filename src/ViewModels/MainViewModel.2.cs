@@ -18,14 +18,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         if (_kaspiReconciliationRunning || !IsAuthenticated)
             return;
-        var pending = await _store.PendingKaspiAsync(_lifetime.Token);
-        if (pending.Count == 0)
-            return;
-        // Set only after a non-empty pending list is found, so a later call with nothing pending
-        // never leaves the flag stuck.
+        // Set before the pending list is read, so a second call made meanwhile returns at once;
+        // the finally below clears it on every path, an empty list included.
         _kaspiReconciliationRunning = true;
         try
         {
+            var pending = await _store.PendingKaspiAsync(_lifetime.Token);
+            if (pending.Count == 0)
+                return;
             (var client, var credentials, var device) = await OpenKaspiSessionAsync();
             try
             {

@@ -268,10 +268,8 @@ public sealed partial class KostKassaV1Client : IDisposable
             "&externalId=" + Uri.EscapeDataString(externalId);
         using var response = await _http.GetAsync(path, cancellationToken);
         var root = await ReadResponseAsync(response, cancellationToken);
-        var status = root.TryGetProperty("result", out var result) && result.TryGetProperty("status", out var statusValue)
-            ? statusValue.GetString() ?? "unknown"
-            : "unknown";
-        // Missing or null status becomes "unknown"; the result is lower-cased for comparison.
+        var status = Text(Child(root, "result"), "status", "unknown");
+        // A missing or non-object result, or a missing or null status, becomes "unknown"; the result is lower-cased for comparison.
         return (status.Trim().ToLowerInvariant(), root);
     }
 
@@ -400,7 +398,7 @@ public sealed partial class KostKassaV1Client : IDisposable
                 receiptId, fiscalSign, Text(fiscal, "url_check", Text(receipt, "fiscalUrl", "")),
                 Text(fiscal, "qr", Text(receipt, "qrData", "")),
                 isOffline, amountTiyn, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), root,
-                previous?.LineMappings ?? ExtractLineMappings(root, lines));
+                previous?.LineMappings is { Count: > 0 } kept ? kept : ExtractLineMappings(root, lines));
     }
 
     private static bool IsFiscalStatus(string? status)
@@ -531,7 +529,8 @@ public sealed partial class KostKassaV1Client : IDisposable
     {
         // Returns an empty string when there is no errors array, so the caller falls back to the
         // HTTP status text.
-        if (!root.TryGetProperty("result", out var result) || !result.TryGetProperty("errors", out var errors) || errors.ValueKind != JsonValueKind.Array)
+        var errors = Child(Child(root, "result"), "errors");
+        if (errors.ValueKind != JsonValueKind.Array)
             return "";
         return string.Join("; ", errors.EnumerateArray().Select(error => Text(error, "message")).Where(message => !string.IsNullOrWhiteSpace(message)));
     }

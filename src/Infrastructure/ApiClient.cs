@@ -185,7 +185,8 @@ public sealed class ApiClient : IDisposable
 
     /// <summary>
     /// Messages are chosen in order: the "message" property as given, then the "error" code through
-    /// ErrorTitle, then the raw body. A body that is not JSON skips to the raw text.
+    /// ErrorTitle, then the raw body. A body that is not JSON, or not an object with string fields, skips
+    /// to the raw text.
     /// </summary>
     private static string ExtractError(string text)
     {
@@ -197,7 +198,7 @@ public sealed class ApiClient : IDisposable
             if (document.RootElement.TryGetProperty("error", out var code) && !string.IsNullOrWhiteSpace(code.GetString()))
                 return ErrorTitle(code.GetString()!);
         }
-        catch (JsonException) { }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException) { }
 
         // A long non-JSON body is cut to its first 300 characters, e.g. a 1000-character HTML
         // page. An empty body gets a generic message.

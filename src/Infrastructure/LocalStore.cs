@@ -217,7 +217,8 @@ public sealed class LocalStore
     {
         var path = Path.Combine(_root, name);
         if (!File.Exists(path)) return default;
-        try { await using var stream = File.OpenRead(path); return await JsonSerializer.DeserializeAsync<T>(stream, _json, cancellationToken); }
+        // Shared for delete, so a writer's move over the file is not refused while it is read outside the gate.
+        try { await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete); return await JsonSerializer.DeserializeAsync<T>(stream, _json, cancellationToken); }
         catch (JsonException) { return default; }
     }
     private async Task WriteAtomicAsync<T>(string name, T data, CancellationToken cancellationToken)

@@ -121,7 +121,8 @@ public sealed class LocalFiscalBridge : IDisposable
         context.Response.StatusCode = status;
         context.Response.ContentType = "application/json; charset=utf-8";
         context.Response.ContentLength64 = data.Length;
-        await context.Response.OutputStream.WriteAsync(data, cancellationToken);
+        try { await context.Response.OutputStream.WriteAsync(data, cancellationToken); }
+        catch { context.Response.Abort(); throw; }
         context.Response.Close();
     }
     public void Dispose()

@@ -36,6 +36,9 @@ public sealed class PrintAgentWindowsService : ServiceBase
         {
             _worker.Dispose();
             _worker = null;
+            // OnStop never runs after a refused start, so the bridge is released here.
+            _fiscalBridge?.Dispose();
+            _fiscalBridge = null;
             throw new InvalidOperationException("Агент печати уже запущен в приложении RennoDex или другой службой");
         }
     }

@@ -34,11 +34,8 @@ public sealed class PrintAgentWindowsService : ServiceBase
         // refuses to start instead of printing twice.
         if (!_worker.Start())
         {
-            _worker.Dispose();
-            _worker = null;
-            // OnStop never runs after a refused start, so the bridge is released here.
-            _fiscalBridge?.Dispose();
-            _fiscalBridge = null;
+            // OnStop never runs after a refused start, so the worker and the bridge are released here.
+            OnStop();
             throw new InvalidOperationException("Агент печати уже запущен в приложении RennoDex или другой службой");
         }
     }

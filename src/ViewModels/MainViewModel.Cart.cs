@@ -76,6 +76,21 @@ public sealed partial class MainViewModel
 
     public Task SetVipAsync(bool value) => SetEditingVipAsync(value);
 
+    private async Task SetEditingVipAsync(bool value)
+    {
+        IsVip = value;
+        if (_editingOrder is null)
+            return;
+        // Read before the server call so the flag can go back to it.
+        var previous = _editingOrder.IsVip;
+        await RunAsync(() => McpAsync(new { action = "set_order_vip", orderId = _editingOrder.Id, expectedVersion = _editingOrder.Version, isVip = value }, value ? "Заказ отмечен как VIP" : "Отметка VIP снята"));
+        // The VIP flag is kept only when the editing order reports the new value after the call;
+        // otherwise it reverts.
+        if (_editingOrder?.IsVip == value)
+            return;
+        IsVip = previous;
+    }
+
     /// <summary>
     /// A line not yet on the server only leaves the cart; one on the server is cancelled there first,
     /// and a line the kitchen already has gets a cancel ticket.

@@ -128,19 +128,4 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             _kaspiReconciliationRunning = false;
         }
     }
-
-    private async Task SetEditingVipAsync(bool value)
-    {
-        IsVip = value;
-        if (_editingOrder is null)
-            return;
-        // Read before the server call so the flag can go back to it.
-        var previous = _editingOrder.IsVip;
-        await RunAsync(() => McpAsync(new { action = "set_order_vip", orderId = _editingOrder.Id, expectedVersion = _editingOrder.Version, isVip = value }, value ? "Заказ отмечен как VIP" : "Отметка VIP снята"));
-        // The VIP flag is kept only when the editing order reports the new value after the call;
-        // otherwise it reverts.
-        if (_editingOrder?.IsVip == value)
-            return;
-        IsVip = previous;
-    }
 }

@@ -83,7 +83,7 @@ public sealed partial class MainViewModel
             return;
         // Read before the server call so the flag can go back to it.
         var previous = _editingOrder.IsVip;
-        await RunAsync(() => McpAsync(new { action = "set_order_vip", orderId = _editingOrder.Id, expectedVersion = _editingOrder.Version, isVip = value }, value ? "Заказ отмечен как VIP" : "Отметка VIP снята"));
+        await RunAsync(() => SendActionAsync(new { action = "set_order_vip", orderId = _editingOrder.Id, expectedVersion = _editingOrder.Version, isVip = value }, value ? "Заказ отмечен как VIP" : "Отметка VIP снята"));
         // The VIP flag is kept only when the editing order reports the new value after the call;
         // otherwise it reverts.
         if (_editingOrder?.IsVip == value)
@@ -99,7 +99,7 @@ public sealed partial class MainViewModel
     {
         if (line.ServerQuantityMilli > 0 && _editingOrder is { } order)
         {
-            if (!await RunAsync(() => McpAsync(new { action = "cancel_order_line", orderId = order.Id, lineId = line.Id, expectedVersion = order.Version }, $"Позиция «{line.ProductName}» отменена")))
+            if (!await RunAsync(() => SendActionAsync(new { action = "cancel_order_line", orderId = order.Id, lineId = line.Id, expectedVersion = order.Version }, $"Позиция «{line.ProductName}» отменена")))
                 return;
             if (line.SentQuantityMilli > 0 && _settings.AutoPrintKitchenTicket && !_settings.PrintAgentEnabled)
                 TryPrintKitchen(order with { Lines = [line] }, "cancelled");

@@ -67,7 +67,7 @@ public sealed partial class MainViewModel
             Show("Выберите стол для переноса", true);
             return;
         }
-        await RunAsync(() => McpAsync(new { action = "move_order", orderId = order.Id, expectedVersion = order.Version, tableId = target.Id }, $"Заказ {order.Number} перенесён: {target.Name}"));
+        await RunAsync(() => SendActionAsync(new { action = "move_order", orderId = order.Id, expectedVersion = order.Version, tableId = target.Id }, $"Заказ {order.Number} перенесён: {target.Name}"));
     }
 
     public async Task TransferSelectedOrderAsync()
@@ -78,7 +78,7 @@ public sealed partial class MainViewModel
             Show("Выберите сотрудника", true);
             return;
         }
-        await RunAsync(() => McpAsync(new { action = "transfer_order", orderId = order.Id, expectedVersion = order.Version, posUserId = target.Id }, $"Заказ {order.Number} передан: {target.Name}"));
+        await RunAsync(() => SendActionAsync(new { action = "transfer_order", orderId = order.Id, expectedVersion = order.Version, posUserId = target.Id }, $"Заказ {order.Number} передан: {target.Name}"));
     }
 
     public async Task MarkReadyAsync(ServiceOrder order)
@@ -88,7 +88,7 @@ public sealed partial class MainViewModel
             Show($"Заказ {order.Number} нельзя отметить готовым: {order.StatusTitle}", true);
             return;
         }
-        await RunAsync(() => McpAsync(new { action = "mark_order_ready", orderId = order.Id, expectedVersion = order.Version }, $"Заказ {order.Number} готов"));
+        await RunAsync(() => SendActionAsync(new { action = "mark_order_ready", orderId = order.Id, expectedVersion = order.Version }, $"Заказ {order.Number} готов"));
     }
 
     public async Task CancelOrderAsync(ServiceOrder order)
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel
             Show($"Заказ {order.Number} нельзя отменить: {order.StatusTitle}", true);
             return;
         }
-        if (await RunAsync(() => McpAsync(new { action = "cancel_order", orderId = order.Id, expectedVersion = order.Version, reason = CancelReason.Trim() }, $"Заказ {order.Number} отменён")))
+        if (await RunAsync(() => SendActionAsync(new { action = "cancel_order", orderId = order.Id, expectedVersion = order.Version, reason = CancelReason.Trim() }, $"Заказ {order.Number} отменён")))
         {
             CancelReason = "";
             OnPropertyChanged(nameof(CancelReason));

@@ -22,16 +22,16 @@ public sealed partial class MainViewModel
     public void GuestPreorderAlertDismiss() => HasGuestPreorderAlert = false;
 
     public Task AcceptGuestPreorderAsync(GuestPreorder preorder) =>
-        RunAsync(() => McpAsync(new { action = "accept_guest_preorder", preorderId = preorder.Id, registerId = RegisterId }, $"QR-заказ {preorder.Number} принят"));
+        RunAsync(() => SendActionAsync(new { action = "accept_guest_preorder", preorderId = preorder.Id, registerId = RegisterId }, $"QR-заказ {preorder.Number} принят"));
 
     public Task RejectGuestPreorderAsync(GuestPreorder preorder, string reason) =>
-        RunAsync(() => McpAsync(new { action = "reject_guest_preorder", preorderId = preorder.Id, reason }, $"QR-заказ {preorder.Number} отклонён"));
+        RunAsync(() => SendActionAsync(new { action = "reject_guest_preorder", preorderId = preorder.Id, reason }, $"QR-заказ {preorder.Number} отклонён"));
 
     public Task AcceptGuestAdditionAsync(GuestOrderAddition addition) =>
-        RunAsync(() => McpAsync(new { action = "accept_guest_order_addition", additionId = addition.Id }, $"Дозаказ к заказу {addition.OrderNumber} принят"));
+        RunAsync(() => SendActionAsync(new { action = "accept_guest_order_addition", additionId = addition.Id }, $"Дозаказ к заказу {addition.OrderNumber} принят"));
 
     public Task RejectGuestAdditionAsync(GuestOrderAddition addition) =>
-        RunAsync(() => McpAsync(new { action = "reject_guest_order_addition", additionId = addition.Id }, $"Дозаказ к заказу {addition.OrderNumber} отклонён"));
+        RunAsync(() => SendActionAsync(new { action = "reject_guest_order_addition", additionId = addition.Id }, $"Дозаказ к заказу {addition.OrderNumber} отклонён"));
 
     /// <summary>
     /// A maintenance step: takes the guest preorders and additions of the current location, and raises

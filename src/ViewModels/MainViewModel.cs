@@ -327,7 +327,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    private async Task McpAsync(object payload, string success)
+    private async Task SendActionAsync(object payload, string success)
     {
         if (await SendOrQueueAsync(payload) is null) return;
         await RefreshCoreAsync();

@@ -74,8 +74,8 @@ public sealed class OfflineDiningStore
                 // lines is returned.
                 return _state.Orders.FirstOrDefault(o => o.Id == duplicate.Command.OrderId) ?? new(duplicate.Command.OrderId, "Синхронизирован", duplicate.Command.TableId, duplicate.Command.HallId, "synced", duplicate.Command.Guests, 0, [], "", "Локальный сервер", 0, "dine_in", "", "");
             }
-            if (_state.Snapshot is not { } base_) throw new InvalidOperationException("Сначала подключите агент к серверу для загрузки меню и зала");
-            if (base_.ExpiresAt < Now()) throw new InvalidOperationException("Локальная копия старше 48 часов. Восстановите связь с сервером");
+            if (_state.Snapshot is not { } snapshot) throw new InvalidOperationException("Сначала подключите агент к серверу для загрузки меню и зала");
+            if (snapshot.ExpiresAt < Now()) throw new InvalidOperationException("Локальная копия старше 48 часов. Восстановите связь с сервером");
             if (_state.Commands.Count >= 100_000) throw new InvalidOperationException("Журнал заполнен. Требуется обслуживание сервера");
             // This is optimistic concurrency: the caller must send the revision it last read, and
             // every accepted command increments it.
@@ -84,7 +84,7 @@ public sealed class OfflineDiningStore
             var order = _state.Orders.FirstOrDefault(o => o.Id == request.OrderId);
             if (request.Kind == "create")
             {
-                var table = base_.Tables.FirstOrDefault(t => t.Id == request.TableId) ?? throw new InvalidOperationException("Выберите стол этой точки");
+                var table = snapshot.Tables.FirstOrDefault(t => t.Id == request.TableId) ?? throw new InvalidOperationException("Выберите стол этой точки");
                 // Only dine-in tables are exclusive; delivery and takeaway tables can hold any
                 // number of open orders.
                 if (table.OrderType == "dine_in" && _state.Orders.Any(o => o.TableId == table.Id && o.Status is not ("cancelled" or "paid")))
@@ -97,14 +97,14 @@ public sealed class OfflineDiningStore
                 }
                 // The id embeds the agent and operation id, so it is unique per agent; the number
                 // uses the first 8 characters of the GUID, which TryParse has already checked.
-                order = new OfflineOrder("offline:" + base_.AgentId + ":" + request.OperationId, "Л-" + request.OperationId[..8], table.Id, table.HallId, "draft", request.Guests, 0, [], request.Comment, "Локальный сервер", 0, table.OrderType, Limit(request.DeliveryAddress, 1000), Limit(request.DeliveryContact, 200));
+                order = new OfflineOrder("offline:" + snapshot.AgentId + ":" + request.OperationId, "Л-" + request.OperationId[..8], table.Id, table.HallId, "draft", request.Guests, 0, [], request.Comment, "Локальный сервер", 0, table.OrderType, Limit(request.DeliveryAddress, 1000), Limit(request.DeliveryContact, 200));
             }
             if (order is null || order.Status is not ("draft" or "submitted" or "ready"))
                 throw new InvalidOperationException("Заказ недоступен для изменения");
             if (_state.Commands.Any(c => c.Command.OrderId == order.Id && c.State == "conflict"))
                 throw new InvalidOperationException("Сначала разрешите конфликт синхронизации этого заказа");
             // Only create and add carry items; ready and cancel produce an empty line list.
-            var lines = request.Kind is "create" or "add" ? Normalize(base_, request.Items) : [];
+            var lines = request.Kind is "create" or "add" ? Normalize(snapshot, request.Items) : [];
             if (request.Kind == "ready" && order.Status != "submitted") throw new InvalidOperationException("На кухне нет отправленного заказа");
             if (request.Kind == "cancel" && string.IsNullOrWhiteSpace(request.Reason)) throw new InvalidOperationException("Укажите причину отмены");
             // Each command links to the previous unsynced command for the same order, forming a
@@ -117,7 +117,7 @@ public sealed class OfflineDiningStore
             // stop; create and add print only the new lines.
             var changedLines = request.Kind == "cancel" ? order.Lines : lines;
             // Ready creates no kitchen ticket.
-            var createdPrints = request.Kind == "ready" ? [] : BuildPrintJobs(base_, changed, cmd, changedLines);
+            var createdPrints = request.Kind == "ready" ? [] : BuildPrintJobs(snapshot, changed, cmd, changedLines);
             // The order, command, print jobs and revision are written together in one Save, so
             // after a crash the journal holds either all of them or none.
             Save(_state with { Orders = _state.Orders.Where(o => o.Id != order.Id).Append(changed).ToArray(), Commands = _state.Commands.Append(new OfflineEnvelope(cmd, hash, "pending", "")).ToArray(), Prints = _state.Prints.Concat(createdPrints).ToArray(), Revision = _state.Revision + 1 });
@@ -174,7 +174,7 @@ public sealed class OfflineDiningStore
                         ?? throw new InvalidOperationException("Нет локального маршрута печати: " + group.Key);
             var table = snapshot.Tables.FirstOrDefault(t => t.Id == order.TableId);
             var payload = new PrintAgentPayload(order.Id, order.Number, order.TableId, table?.Name ?? (order.OrderType == "delivery" ? "Доставка" : order.OrderType == "takeaway" ? "Навынос" : ""), "Локально · " + command.Operator, order.Guests, command.Comment, group.Key,
-                command.Kind == "cancel" ? "cancelled" : command.Kind == "create" ? "submitted" : "added", command.Reason, command.CreatedAt, group.ToArray(), (PrintAgentReceipt)null, (PrintAgentGuestOrder)null, "", (IReadOnlyList<string>)null);
+                command.Kind == "cancel" ? "cancelled" : command.Kind == "create" ? "submitted" : "added", command.Reason, command.CreatedAt, group.ToArray(), null, null, "", null);
             // The job id comes from the operation, the route and a hash of the workshop, so the
             // same command always yields the same id for each workshop.
             return new OfflinePrint(new PrintAgentJob("offline-print:" + command.OperationId + ":" + route.Id + ":" + Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(group.Key)))[..12], "", "ЛОКАЛЬНО · " + order.Number, payload.EventType, 1, payload, route.Printer), "pending", "");

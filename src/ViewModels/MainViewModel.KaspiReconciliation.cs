@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             var pending = await _store.PendingKaspiAsync(_lifetime.Token);
             if (pending.Count == 0)
                 return;
-            (var client, var credentials, var device) = await OpenKaspiSessionAsync();
+            var (client, credentials, device) = await OpenKaspiSessionAsync();
             try
             {
                 foreach (var pendingItem in pending)

@@ -70,7 +70,7 @@ public sealed class KaspiSmartPosClient : IDisposable
             Timeout = TimeSpan.FromSeconds(20)
         };
         _http.DefaultRequestHeaders.Accept.ParseAdd("application/json");
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("RennoDex-Windows/1.6.21");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("RennoDex-Windows/" + ApiClient.ClientVersion);
     }
 
     public KaspiPosSettings Settings { get; }

@@ -28,7 +28,7 @@ public sealed partial class KostKassaV1Client : IDisposable
         };
         _http.DefaultRequestHeaders.Accept.ParseAdd("application/json");
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", settings.Token);
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("RennoDex-Windows/1.6.21");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("RennoDex-Windows/" + ApiClient.ClientVersion);
     }
 
     public async Task TestAsync(CancellationToken cancellationToken = default)

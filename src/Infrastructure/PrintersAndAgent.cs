@@ -38,7 +38,7 @@ public sealed class PrintAgentClient : IPrintAgentClient, IDisposable
     {
         _http = new HttpClient { BaseAddress = new Uri(ApiClient.NormalizeBaseUrl(baseUrl)), Timeout = TimeSpan.FromSeconds(20) };
         _http.DefaultRequestHeaders.Add("X-Bravozo-Print-Agent", token);
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("RennoDex-PrintAgent/1.6.21");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("RennoDex-PrintAgent/" + ApiClient.ClientVersion);
     }
 
     public async Task<IReadOnlyList<PrintAgentJob>> PollAsync(IReadOnlyList<string> queues, CancellationToken cancellationToken)

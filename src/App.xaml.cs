@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using System.ServiceProcess;
 using System.Windows;
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace RennoDex.Windows.Domain;
 
 /// <summary>

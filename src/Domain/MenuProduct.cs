@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using System.Windows;
-using System.Security.Cryptography;
 
 namespace RennoDex.Windows.Domain;
 

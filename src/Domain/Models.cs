@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace RennoDex.Windows.Domain;
 
 public enum AppMode { Waiter, Cashier, Director, Administrator }

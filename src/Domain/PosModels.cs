@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace RennoDex.Windows.Domain;
 
 public sealed record Hall(string Id, string LocationId, string Name, int SortOrder = 0);

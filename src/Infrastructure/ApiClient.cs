@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using RennoDex.Windows.Domain;

@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using RennoDex.Windows.Domain;
-
 namespace RennoDex.Windows.Infrastructure;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using RennoDex.Windows.Domain;
 
 namespace RennoDex.Windows.Infrastructure;

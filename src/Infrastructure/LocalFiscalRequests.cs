@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using RennoDex.Windows.Domain;
 
 namespace RennoDex.Windows.Infrastructure;

@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using RennoDex.Windows.Domain;
 
 namespace RennoDex.Windows.Infrastructure;

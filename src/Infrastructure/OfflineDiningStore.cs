@@ -1,4 +1,3 @@
-using RennoDex.Windows.Domain;
 using System.Security.Cryptography;
 using System.Text.Json;
 

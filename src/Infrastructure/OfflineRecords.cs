@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace RennoDex.Windows.Infrastructure;
 
 public sealed record OfflineSyncResult(bool Ok, string OrderId, long Version);

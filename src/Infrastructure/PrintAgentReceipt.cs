@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-
 namespace RennoDex.Windows.Infrastructure;
 
 /// <summary>

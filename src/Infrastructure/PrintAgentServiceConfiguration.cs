@@ -1,9 +1,5 @@
-using System.IO;
-using System.Runtime.Versioning;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using System.ServiceProcess;
 
 namespace RennoDex.Windows.Infrastructure;
 

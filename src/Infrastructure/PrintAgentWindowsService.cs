@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using System.ServiceProcess;
 
 namespace RennoDex.Windows.Infrastructure;

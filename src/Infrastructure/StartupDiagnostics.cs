@@ -1,5 +1,4 @@
 using System.Text;
-using System.IO;
 using System.Text.RegularExpressions;
 
 namespace RennoDex.Windows.Infrastructure;

@@ -1,5 +1,3 @@
-using System.IO;
-using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Security.Cryptography;

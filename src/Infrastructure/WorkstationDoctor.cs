@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO;
 using RennoDex.Windows.Domain;
 
 namespace RennoDex.Windows.Infrastructure;

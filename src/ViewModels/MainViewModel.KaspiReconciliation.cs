@@ -1,9 +1,5 @@
 using System.ComponentModel;
-using System.Net.Http.Json;
 using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows.Threading;
-using RennoDex.Windows.Domain;
 using RennoDex.Windows.Infrastructure;
 
 namespace RennoDex.Windows.ViewModels;

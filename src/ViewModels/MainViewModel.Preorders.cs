@@ -1,5 +1,4 @@
 using RennoDex.Windows.Domain;
-using RennoDex.Windows.Infrastructure;
 
 namespace RennoDex.Windows.ViewModels;
 

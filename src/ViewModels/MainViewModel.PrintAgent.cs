@@ -1,4 +1,3 @@
-using RennoDex.Windows.Domain;
 using RennoDex.Windows.Infrastructure;
 
 namespace RennoDex.Windows.ViewModels;

@@ -1,13 +1,5 @@
-using System.Windows;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Net.Http;
-using System.Collections.Concurrent;
-using System.ServiceProcess;
-using System.Security.Cryptography;
-using System.Text;
-using QRCoder;
 using RennoDex.Windows.Infrastructure;
 using RennoDex.Windows.Domain;
 

@@ -13,7 +13,8 @@ public sealed class OrderLine
     public string Comment { get; set; } = "";
     public int OriginalQuantityMilli { get; init; }
     public int SentQuantityMilli { get; init; }
-    public int CancelledQuantityMilli { get; init; }    public int PendingQuantityMilli { get; init; }
+    public int CancelledQuantityMilli { get; init; }
+    public int PendingQuantityMilli { get; init; }
     public bool StopListed { get; init; }
     public bool StopListConfirmed { get; init; }
     public int Course { get; set; } = 1;

@@ -56,7 +56,7 @@ public sealed class PrintAgentWindowsService : ServiceBase
         {
             try
             {
-                _printer.PrintKitchenJob(job);
+                _printer.PrintJob(job);
                 completion.SetResult();
             }
             catch (Exception ex)

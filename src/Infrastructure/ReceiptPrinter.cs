@@ -43,7 +43,7 @@ public sealed class ReceiptPrinter
     /// Prints an agent job on its printer's queue, paper width and copies: a kitchen ticket, or
     /// the receipt, guest order or report its payload carries. Call it on an STA thread.
     /// </summary>
-    public void PrintKitchenJob(PrintAgentJob job)
+    public void PrintJob(PrintAgentJob job)
     {
         if (string.IsNullOrWhiteSpace(job.Printer.QueueName)) throw new InvalidOperationException(NoPrinter);
         Send(job.Printer.QueueName.Trim(), job.Title, PrintDocuments.Lines(job), PrintDocuments.QrText(job), job.Printer.PaperWidthMm, Math.Max(1, job.Printer.Copies));

@@ -82,7 +82,7 @@ public sealed partial class MainViewModel
         {
             try
             {
-                _printer.PrintKitchenJob(job);
+                _printer.PrintJob(job);
                 printed.SetResult();
             }
             catch (Exception exception)

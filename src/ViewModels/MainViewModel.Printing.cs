@@ -136,7 +136,7 @@ public sealed partial class MainViewModel
     {
         try
         {
-            _printer.PrintKitchenJob(job);
+            _printer.PrintJob(job);
             return true;
         }
         catch (Exception exception)
